@@ -1,0 +1,11 @@
+namespace LorneRa.App.Models.Preferences;
+
+/// <summary>
+/// Browsers the user can choose as preferred.
+/// </summary>
+public enum BrowserPreference
+{
+    Firefox,
+    Chrome,
+    Edge,
+}

@@ -1,0 +1,12 @@
+namespace LorneRa.App.Services.Tray;
+
+/// <summary>
+/// Unknown is the first member and so the enum's default value.
+/// </summary>
+internal enum LinuxDesktopKind
+{
+    Unknown,
+    Xfce,
+    Gnome,
+    Kde,
+}

@@ -1,0 +1,11 @@
+namespace LorneRa.App.Services.Tray;
+
+/// <summary>
+/// Unknown is the first member and so the enum's default value.
+/// </summary>
+internal enum LinuxSessionType
+{
+    Unknown,
+    X11,
+    Wayland,
+}

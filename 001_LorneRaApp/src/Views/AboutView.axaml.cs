@@ -1,0 +1,2 @@
+using Avalonia.Controls;
+namespace LorneRa.App.Views { public partial class AboutView : UserControl { public AboutView() => InitializeComponent(); } }

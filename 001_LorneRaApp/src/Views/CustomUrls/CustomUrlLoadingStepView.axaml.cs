@@ -1,0 +1,13 @@
+using Avalonia.Controls;
+
+namespace LorneRa.App.Views.CustomUrls;
+
+public partial class CustomUrlLoadingStepView : UserControl
+{
+    public CustomUrlLoadingStepView()
+    {
+        // Loads the markup; its uncompiled LoadingMessage binding resolves from DataContext at
+        // runtime.
+        InitializeComponent();
+    }
+}

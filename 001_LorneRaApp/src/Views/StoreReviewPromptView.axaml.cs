@@ -1,0 +1,12 @@
+using Avalonia.Controls;
+
+namespace LorneRa.App.Views;
+
+public partial class StoreReviewPromptView : UserControl
+{
+    public StoreReviewPromptView()
+    {
+        // Loads the markup; its compiled bindings expect a MainWindowViewModel DataContext.
+        InitializeComponent();
+    }
+}

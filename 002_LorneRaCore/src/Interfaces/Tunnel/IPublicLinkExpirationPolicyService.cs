@@ -1,0 +1,9 @@
+using LorneRa.Core.Models.Tunnel;
+
+namespace LorneRa.Core.Interfaces.Tunnel;
+
+public interface IPublicLinkExpirationPolicyService
+{
+    PublicLinkExpirationSchedule CreateSchedule(
+        PublicLinkExpirationPolicy policy);
+}

@@ -1,0 +1,6 @@
+namespace LorneRa.Core.Interfaces.Tunnel;
+
+public interface ITunnelBinaryInstaller
+{
+    Task InstallAsync(string binaryPath);
+}

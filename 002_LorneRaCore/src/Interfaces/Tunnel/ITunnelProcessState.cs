@@ -1,0 +1,6 @@
+namespace LorneRa.Core.Interfaces.Tunnel;
+
+public interface ITunnelProcessState
+{
+    bool IsRunning { get; }
+}

@@ -1,0 +1,8 @@
+using LorneRa.Core.Models.Tunnel;
+
+namespace LorneRa.Core.Interfaces.Tunnel;
+
+public interface ITunnelStartFailureClassifier
+{
+    TunnelStartFailureClassification Classify(TunnelStartFailure failure);
+}

@@ -1,0 +1,7 @@
+namespace LorneRa.Core.Models.Diagnostics;
+
+public enum StartupDiagnosticsSeverity
+{
+    Healthy,
+    Fatal
+}

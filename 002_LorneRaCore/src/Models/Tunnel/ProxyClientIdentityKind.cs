@@ -1,0 +1,8 @@
+namespace LorneRa.Core.Models.Tunnel;
+
+public enum ProxyClientIdentityKind
+{
+    IpAddress,
+    UserAgent,
+    Anonymous
+}

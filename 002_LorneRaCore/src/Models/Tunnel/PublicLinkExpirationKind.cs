@@ -1,0 +1,8 @@
+namespace LorneRa.Core.Models.Tunnel;
+
+public enum PublicLinkExpirationKind
+{
+    None,
+    Duration,
+    EndOfToday
+}

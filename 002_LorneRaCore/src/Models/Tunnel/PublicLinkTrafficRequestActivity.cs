@@ -1,0 +1,7 @@
+namespace LorneRa.Core.Models.Tunnel;
+
+public enum PublicLinkTrafficRequestActivity
+{
+    Recent,
+    ConnectionOnly
+}

@@ -1,0 +1,13 @@
+namespace LorneRa.Core.Models.Tunnel;
+
+public enum TunnelBinarySetupPhase
+{
+    Checking,
+    Connecting,
+    Downloading,
+    Verifying,
+    Extracting,
+    Installing,
+    WritingMetadata,
+    Ready
+}

@@ -1,0 +1,9 @@
+namespace LorneRa.Core.Services.Diagnostics;
+
+internal enum SupportLogPlatform
+{
+    Windows,
+    MacOS,
+    Linux,
+    Other
+}

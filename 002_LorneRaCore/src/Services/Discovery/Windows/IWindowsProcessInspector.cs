@@ -1,0 +1,9 @@
+using System.Runtime.Versioning;
+
+namespace LorneRa.Core.Services.Discovery.Windows;
+
+[SupportedOSPlatform("windows")]
+internal interface IWindowsProcessInspector
+{
+    WindowsProcessSnapshot GetSnapshot(int processId);
+}

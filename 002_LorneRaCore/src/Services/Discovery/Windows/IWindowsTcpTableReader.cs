@@ -1,0 +1,6 @@
+namespace LorneRa.Core.Services.Discovery.Windows;
+
+internal interface IWindowsTcpTableReader
+{
+    IReadOnlyList<WindowsTcpListenerRecord> GetListeners();
+}

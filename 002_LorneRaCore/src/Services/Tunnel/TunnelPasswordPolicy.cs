@@ -1,0 +1,41 @@
+using LorneRa.Core.Interfaces.Tunnel;
+using LorneRa.Core.Models.Tunnel;
+
+namespace LorneRa.Core.Services.Tunnel;
+
+public sealed class TunnelPasswordPolicy : ITunnelPasswordPolicy
+{
+	/// <summary>
+	/// These constants mirror the instance properties and must be kept equal to them.
+	/// </summary>
+	public const int DefaultMinimumLength = 8;
+
+	public const int DefaultMaximumLength = 32;
+
+	public int MinimumLength => 8;
+
+	public int MaximumLength => 32;
+
+	public string RulesDescription => $"Use {MinimumLength} to {MaximumLength} characters.";
+
+	/// <summary>
+	/// Length counts UTF-16 code units, so a character outside the Basic Multilingual Plane counts
+	/// as two. A whitespace-only password is rejected before the length checks.
+	/// </summary>
+	public PasswordValidationResult Validate(string password)
+	{
+		if (string.IsNullOrWhiteSpace(password))
+		{
+			return PasswordValidationResult.Failure("Password is required.");
+		}
+		if (password.Length < MinimumLength)
+		{
+			return PasswordValidationResult.Failure($"Password must be at least {MinimumLength} characters.");
+		}
+		if (password.Length > MaximumLength)
+		{
+			return PasswordValidationResult.Failure($"Password must be {MaximumLength} characters or fewer.");
+		}
+		return PasswordValidationResult.Success;
+	}
+}

@@ -1,0 +1,41 @@
+using System.Text.Json.Serialization;
+
+namespace LorneRa.Hosting.Services.CustomDomains.Cloudflare
+{
+    /// <summary>
+    /// Deserialized reference to a tunnel; Id and Name default to empty strings so a missing JSON
+    /// field never leaves them null.
+    /// </summary>
+    internal sealed class CloudflareTunnelReference
+    {
+        [JsonPropertyName("id")]
+        public string Id { get; set; } = string.Empty;
+
+        [JsonPropertyName("name")]
+        public string Name { get; set; } = string.Empty;
+    }
+
+    /// <summary>
+    /// Zone as returned by the API; Account stays null when the response has no "account" object.
+    /// </summary>
+    internal sealed class CloudflareZone
+    {
+        [JsonPropertyName("id")]
+        public string Id { get; set; } = string.Empty;
+
+        [JsonPropertyName("name")]
+        public string Name { get; set; } = string.Empty;
+
+        [JsonPropertyName("account")]
+        public CloudflareAccountReference? Account { get; set; }
+    }
+
+    internal sealed class CloudflareAccountReference
+    {
+        [JsonPropertyName("id")]
+        public string Id { get; set; } = string.Empty;
+
+        [JsonPropertyName("name")]
+        public string Name { get; set; } = string.Empty;
+    }
+}
