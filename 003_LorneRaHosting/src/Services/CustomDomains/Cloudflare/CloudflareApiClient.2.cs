@@ -31,4 +31,15 @@ namespace LorneRa.Hosting.Services.CustomDomains.Cloudflare
         {
         }
     }
+
+    /// <summary>
+    /// Cloudflare could not be reached, or did not answer in time; no status code exists.
+    /// </summary>
+    public sealed class CloudflareNetworkException : CloudflareApiException
+    {
+        public CloudflareNetworkException(string message, Exception? innerException = null)
+            : base(message, null, innerException)
+        {
+        }
+    }
 }

@@ -147,7 +147,7 @@ namespace LorneRa.Hosting.Services.CustomDomains.Cloudflare
 
         public Task UpdatePasswordProtectionAsync(int port, TunnelPasswordProtection? passwordProtection)
         {
-            return _managedTunnelService.UpdatePasswordProtectionAsync(port, passwordProtection);
+            return _managedTunnelService.UpdatePasswordProtectionAsync(port, passwordProtection ?? TunnelPasswordProtection.Disabled);
         }
 
         /// <summary>

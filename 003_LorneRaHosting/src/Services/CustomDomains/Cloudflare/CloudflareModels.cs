@@ -38,4 +38,22 @@ namespace LorneRa.Hosting.Services.CustomDomains.Cloudflare
         [JsonPropertyName("name")]
         public string Name { get; set; } = string.Empty;
     }
+
+    /// <summary>
+    /// Result of replacing a tunnel's configuration; only the envelope's success is checked.
+    /// </summary>
+    internal sealed class CloudflareTunnelConfigurationReference
+    {
+        [JsonPropertyName("tunnel_id")]
+        public string? TunnelId { get; set; }
+    }
+
+    /// <summary>
+    /// Result of deleting a DNS record; only the envelope's success is checked.
+    /// </summary>
+    internal sealed class CloudflareDeleteReference
+    {
+        [JsonPropertyName("id")]
+        public string? Id { get; set; }
+    }
 }

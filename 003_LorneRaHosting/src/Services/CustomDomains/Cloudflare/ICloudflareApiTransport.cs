@@ -5,12 +5,13 @@ namespace LorneRa.Hosting.Services.CustomDomains.Cloudflare;
 internal interface ICloudflareApiTransport
 {
     /// <summary>
-    /// Token and body are passed on every call; the response wraps the result typed as T.
+    /// The token is passed on every call and the JSON body only when there is one; the response
+    /// wraps the result typed as T.
     /// </summary>
     Task<CloudflareApiResponse<T>> SendAsync<T>(
         HttpMethod method,
         string relativeUrl,
         string token,
-        string body,
-        CancellationToken cancellationToken);
+        string? body = null,
+        CancellationToken cancellationToken = default);
 }
