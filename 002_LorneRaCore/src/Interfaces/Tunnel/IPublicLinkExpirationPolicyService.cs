@@ -4,6 +4,9 @@ namespace LorneRa.Core.Interfaces.Tunnel;
 
 public interface IPublicLinkExpirationPolicyService
 {
-    PublicLinkExpirationSchedule CreateSchedule(
+    /// <summary>
+    /// Returns null for a policy that never expires.
+    /// </summary>
+    PublicLinkExpirationSchedule? CreateSchedule(
         PublicLinkExpirationPolicy policy);
 }

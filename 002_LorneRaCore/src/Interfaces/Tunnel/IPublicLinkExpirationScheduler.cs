@@ -6,9 +6,9 @@ public interface IPublicLinkExpirationScheduler
 {
     /// <summary>
     /// expireAsync runs once the policy's time is reached and gets a token that is cancelled if the
-    /// lease is disposed first.
+    /// lease is disposed first. Returns null for a policy that never expires.
     /// </summary>
-    IPublicLinkExpirationLease Schedule(
+    IPublicLinkExpirationLease? Schedule(
         PublicLinkExpirationPolicy policy,
         Func<CancellationToken, Task> expireAsync);
 }

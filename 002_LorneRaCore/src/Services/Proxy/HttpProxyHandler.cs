@@ -69,8 +69,8 @@ public sealed class HttpProxyHandler : IHttpProxyHandler, IDisposable
         var isLongRunningRequest = _trafficClassifier.IsLongRunningHttpRequest(context.Request);
         trafficActivity.RecordRequest(
             isPersistentRequest
-                ? PublicLinkTrafficRequestActivity.PersistentConnection
-                : PublicLinkTrafficRequestActivity.Normal);
+                ? PublicLinkTrafficRequestActivity.ConnectionOnly
+                : PublicLinkTrafficRequestActivity.Recent);
         var activeConnection = isLongRunningRequest ? trafficActivity.TrackOpenConnection() : null;
         using var requestTimeout = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         requestTimeout.CancelAfter(GetRequestTimeout(context.Request));

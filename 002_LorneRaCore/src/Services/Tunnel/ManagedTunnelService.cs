@@ -6,7 +6,7 @@ using LorneRa.Core.Models.Tunnel;
 namespace LorneRa.Core.Services.Tunnel;
 
 /// <summary>
-/// Coordinates a Microsoft dev tunnel lifetime by local port.
+/// Coordinates cloudflared token (custom hostname) tunnel lifetimes by local port.
 /// </summary>
 public sealed class ManagedTunnelService(
     ITunnelBinaryManager binaryManager,
@@ -280,7 +280,7 @@ public sealed class ManagedTunnelService(
         int port,
         string originUrl,
         string publicUrl,
-        string fingerprint,
+        string? fingerprint,
         IManagedTunnelProcess process,
         bool isShareActive)
     {
@@ -290,7 +290,7 @@ public sealed class ManagedTunnelService(
 
         public string PublicUrl { get; } = publicUrl;
 
-        public string Fingerprint { get; } = fingerprint;
+        public string? Fingerprint { get; } = fingerprint;
 
         public IManagedTunnelProcess Process { get; } = process;
 

@@ -262,7 +262,7 @@ namespace LorneRa.Core.Services.Tunnel
                         // Not awaited here: RunStartAsync catches every exception itself and
                         // reports the outcome through the operation, so the caller observes
                         // success or failure only via StartTask.
-                        RunStartAsync(startNew.Operation);
+                        _ = RunStartAsync(startNew.Operation);
                         return await startNew.Operation.StartTask.ConfigureAwait(false);
 
                     case TunnelStartDecision.ExistingResult existing:

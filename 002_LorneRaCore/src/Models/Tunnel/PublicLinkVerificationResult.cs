@@ -1,4 +1,4 @@
-namespace LorneRa.App.Models.AppLinks;
+namespace LorneRa.Core.Models.Tunnel;
 
 /// <summary>
 /// The two factories keep IsVerified and FailureReason in step: FailureReason is set only on
