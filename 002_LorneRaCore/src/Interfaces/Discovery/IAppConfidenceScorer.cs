@@ -1,0 +1,8 @@
+using LorneRa.Core.Models.Discovery;
+
+namespace LorneRa.Core.Interfaces.Discovery;
+
+public interface IAppConfidenceScorer
+{
+    AppConfidenceScore Score(HttpProbeResult probe);
+}

@@ -1,0 +1,11 @@
+using LorneRa.Core.Models.Discovery;
+
+namespace LorneRa.Core.Interfaces.Discovery;
+
+public interface IDiscoveredAppDeduplicator
+{
+    /// <summary>
+    /// Keeps one app per stable key.
+    /// </summary>
+    IReadOnlyList<LocalApp> Deduplicate(IReadOnlyList<(LocalApp App, HttpProbeResult Probe)> results);
+}

@@ -1,0 +1,6 @@
+namespace LorneRa.Core.Interfaces.Discovery;
+
+public interface IPortScannerFactory
+{
+    IPortScanner Create();
+}

@@ -1,0 +1,6 @@
+namespace LorneRa.Core.Interfaces.Discovery;
+
+public interface IServiceProcessDetector
+{
+    bool IsServiceProcess(int processId);
+}
