@@ -172,7 +172,7 @@ internal sealed class CloudflareApi
             if (type == "CNAME" ? sameName.Length > 0 : sameName.Any(record => record.Type == "CNAME"))
                 return Fail(400, 81053, "An A, AAAA, or CNAME record with that host already exists.");
 
-            var now = DateTimeOffset.UtcNow;
+            var now = DateTime.UtcNow;
             var record = new DnsRecord(
                 Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(16)),
                 zone.Id,
@@ -253,7 +253,7 @@ internal sealed class CloudflareApi
                 return Fail(400, 1003, "Tunnel secret must be base64.");
             }
 
-            var tunnel = new Tunnel(Guid.NewGuid().ToString(), accountId, name, Text(body, "config_src") ?? "local", secret, DateTimeOffset.UtcNow);
+            var tunnel = new Tunnel(Guid.NewGuid().ToString(), accountId, name, Text(body, "config_src") ?? "local", secret, DateTime.UtcNow);
             _tunnels.Add(tunnel);
             var result = JsonSerializer.SerializeToNode(TunnelJson(tunnel), Wire.Options)!.AsObject();
             result["token"] = BuildTunnelToken(tunnel);
@@ -271,7 +271,7 @@ internal sealed class CloudflareApi
                 return AccountNotFound();
             if (FindTunnel(accountId, tunnelId) is not { } tunnel)
                 return TunnelNotFound();
-            tunnel.DeletedAt = DateTimeOffset.UtcNow;
+            tunnel.DeletedAt = DateTime.UtcNow;
             return Ok(TunnelJson(tunnel));
         }
     }
@@ -406,7 +406,7 @@ internal sealed class CloudflareApi
         version = tunnel.ConfigVersion,
         config = tunnel.Config?.DeepClone(),
         source = "cloudflare",
-        created_at = DateTimeOffset.UtcNow
+        created_at = DateTime.UtcNow
     };
 
     private static IResult Page<T>(HttpRequest request, IEnumerable<T> items, int defaultPerPage, Func<T, object> toJson)
@@ -457,17 +457,17 @@ internal sealed class CloudflareApi
         int Ttl,
         string? Comment,
         string[] Tags,
-        DateTimeOffset CreatedOn);
+        DateTime CreatedOn);
 
-    private sealed class Tunnel(string id, string accountId, string name, string configSource, byte[] secret, DateTimeOffset createdAt)
+    private sealed class Tunnel(string id, string accountId, string name, string configSource, byte[] secret, DateTime createdAt)
     {
         public string Id { get; } = id;
         public string AccountId { get; } = accountId;
         public string Name { get; } = name;
         public string ConfigSource { get; set; } = configSource;
         public byte[] Secret { get; } = secret;
-        public DateTimeOffset CreatedAt { get; } = createdAt;
-        public DateTimeOffset? DeletedAt { get; set; }
+        public DateTime CreatedAt { get; } = createdAt;
+        public DateTime? DeletedAt { get; set; }
         public JsonObject? Config { get; set; }
         public int ConfigVersion { get; set; }
     }

@@ -90,9 +90,9 @@ app.MapGet("/repos/cloudflare/cloudflared/releases/latest", (HttpRequest request
 });
 
 // Like GitHub, the download URL redirects to where the bytes are stored.
-app.MapGet("/cloudflare/cloudflared/releases/download/{tag}/{name}", (string tag, string name) =>
+app.MapGet("/cloudflare/cloudflared/releases/download/{tag}/{name}", (string tag, string name, HttpRequest request) =>
     tag == releaseTag && assetNames.Contains(name)
-        ? Results.Redirect($"/stub/release-assets/{name}")
+        ? Results.Redirect($"{request.Scheme}://{request.Host}/stub/release-assets/{name}")
         : Results.NotFound());
 app.MapGet("/stub/release-assets/{name}", (string name) =>
     assetNames.Contains(name)

@@ -40,6 +40,7 @@ using var stopping = new CancellationTokenSource();
 using var sigterm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, Stop);
 using var sigint = PosixSignalRegistration.Create(PosixSignal.SIGINT, Stop);
 var runMode = args.Contains("run");
+var relaxedJson = new JsonSerializerOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 var connectionId = Guid.NewGuid();
 
 Func<Task<Ingress>> loadIngress;
@@ -82,7 +83,7 @@ if (runMode)
         var configVersion = body["version"]!.GetValue<int>();
         if (configVersion != cached.Version)
         {
-            Log("INF", $"Updated to new configuration config={JsonSerializer.Serialize(body["config"]?.ToJsonString() ?? "{}")} version={configVersion}");
+            Log("INF", $"Updated to new configuration config={JsonSerializer.Serialize(body["config"]?.ToJsonString() ?? "{}", relaxedJson)} version={configVersion}");
             cached = new Ingress(configVersion, (body["config"]?["ingress"] as JsonArray ?? [])
                 .OfType<JsonObject>()
                 .Select(rule => new Rule(rule["hostname"]?.ToString().ToLowerInvariant(), rule["service"]?.ToString() ?? "http_status:503"))
