@@ -1,0 +1,23 @@
+#!/usr/bin/env bash
+# Starts LorneRa on this machine with the stand-ins of stubs/: builds and starts the stand-in server,
+# points the app's settings at it, opens a D-Bus session with an unlocked gnome-keyring (for
+# secret-tool) and runs the app under Xvfb. Installs xvfb, dbus, gnome-keyring and libsecret-tools
+# with apt when they are missing. Extra arguments go to the app.
+set -euo pipefail
+here="$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)"
+need=()
+for tool in xvfb-run:xvfb dbus-run-session:dbus gnome-keyring-daemon:gnome-keyring secret-tool:libsecret-tools; do
+  command -v "${tool%%:*}" >/dev/null || need+=("${tool##*:}")
+done
+if [ ${#need[@]} -gt 0 ]; then
+  sudo=""; [ "$(id -u)" = 0 ] || sudo="sudo"
+  $sudo apt-get update -qq && $sudo apt-get install -y -qq "${need[@]}" xauth dbus-x11 >/dev/null
+fi
+dotnet build "$here/001_LorneRaApp/LorneRa.App.csproj" -nologo -v q
+eval "$("$here/stubs/start-stubs.sh" "${LORNERA_STUB_PORT:-0}")"
+trap 'kill "$LORNERA_STUBS_PID" 2>/dev/null || true' EXIT
+mkdir -p "$HOME/.local/share/keyrings"
+dbus-run-session -- bash -c '
+  echo -n lornera | gnome-keyring-daemon --unlock --components=secrets --daemonize >/dev/null
+  exec xvfb-run -a -s "-screen 0 1280x800x24" dotnet "$0/001_LorneRaApp/bin/Debug/net10.0/LorneRa.App.dll" "$@"
+' "$here" "$@"
