@@ -73,18 +73,31 @@ public sealed class CloudflaredInstallTests : IDisposable
     }
 
     [Fact]
-    public async Task When_the_pinned_asset_is_missing_the_latest_release_asset_is_installed()
+    public async Task When_the_pinned_asset_is_missing_the_latest_release_asset_is_installed_once_and_reused()
     {
         _server.MapBytes("/assets/latest", LatestBinary);
         MapRelease(
             new { name = "cloudflared-other", browser_download_url = _server.BaseUrl + "/assets/other", digest = "sha256:" + Sha256(PinnedBinary) },
             new { name = _platformTarget.AssetName, browser_download_url = _server.BaseUrl + "/assets/latest", digest = "sha256:" + Sha256(LatestBinary).ToUpperInvariant() });
-        var pinned = _platformTarget with { DownloadUrl = _server.BaseUrl + "/assets/pinned" };
+        var manager = CreateManager(_platformTarget with { DownloadUrl = _server.BaseUrl + "/assets/pinned" });
 
-        var path = await CreateManager(pinned).EnsureBinaryAsync();
+        var path = await manager.EnsureBinaryAsync();
+        await manager.EnsureBinaryAsync();
 
         Assert.Equal(LatestBinary, await File.ReadAllBytesAsync(path));
         Assert.Contains("\"Version\":\"2026.9.9\"", await File.ReadAllTextAsync(path + ".install.json"));
+        // The second run tried the pinned asset again, then kept the verified fallback on disk.
+        Assert.Equal((2, 1, 1), (_server.Hits["/assets/pinned"], _server.Hits["/releases/latest"], _server.Hits["/assets/latest"]));
+    }
+
+    [Fact]
+    public async Task Without_a_latest_release_the_pinned_failure_is_reported()
+    {
+        var manager = CreateManager(_platformTarget with { DownloadUrl = _server.BaseUrl + "/assets/pinned" });
+
+        var error = await Assert.ThrowsAsync<InvalidOperationException>(() => manager.EnsureBinaryAsync());
+
+        Assert.IsType<HttpRequestException>(error.InnerException);
     }
 
     [Theory]

@@ -6,7 +6,7 @@ namespace LorneRa.Tests.Tunnel;
 
 /// <summary>
 /// A loopback HTTP server for tests: answers each path with the registered handler and counts the
-/// requests per path; unknown paths get 404.
+/// requests per path; other paths go to Fallback or get 404.
 /// </summary>
 internal sealed class LocalHttpServer : IDisposable
 {
@@ -28,6 +28,11 @@ internal sealed class LocalHttpServer : IDisposable
     public string BaseUrl { get; }
 
     public ConcurrentDictionary<string, int> Hits { get; } = new();
+
+    /// <summary>
+    /// Answers paths with no handler of their own when set.
+    /// </summary>
+    public Func<HttpListenerContext, Task>? Fallback { get; set; }
 
     public void Map(string path, Func<HttpListenerContext, Task> handler) => _routes[path] = handler;
 
@@ -57,7 +62,7 @@ internal sealed class LocalHttpServer : IDisposable
             Hits.AddOrUpdate(path, 1, (_, count) => count + 1);
             try
             {
-                if (_routes.TryGetValue(path, out var handler))
+                if (_routes.TryGetValue(path, out var handler) || (handler = Fallback) is not null)
                 {
                     await handler(context);
                 }
