@@ -107,7 +107,7 @@ public static class AppServiceCollectionExtensions
         services.AddSingleton<Func<IPublicLinkVerificationController>>(provider =>
         {
             var readinessService =
-                provider.GetRequiredService<IPublicLinkReadinessService>();
+                provider.GetRequiredService<LorneRa.Core.Interfaces.Tunnel.IPublicLinkReadinessService>();
 
             return () =>
                 new PublicLinkVerificationController(readinessService);

@@ -1,21 +1,3 @@
-using Avalonia.Media.Imaging;
-using Avalonia.Threading;
-using Avalonia.Platform.Storage;
-using Avalonia.Styling;
-using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
-using LorneRa.Core.Discovery;
-using LorneRa.Core.Configuration;
-using LorneRa.Core.Models;
-using LorneRa.Core.Services;
-using LorneRa.Core.Transport;
-using LorneRa.App.Localization;
-using LorneRa.App.Messaging;
-using LorneRa.App.Services;
-using Microsoft.Extensions.Logging;
-using System.Threading.Channels;
-using Microsoft.Extensions.Options;
-
 namespace LorneRa.App.ViewModels;
 
 public sealed record PasswordSessionDurationOption(string Label, int Minutes)

@@ -1,4 +1,5 @@
 using LorneRa.App.Models.AppLinks;
+using LorneRa.Core.Models.Tunnel;
 
 namespace LorneRa.App.Interfaces.AppLinks;
 
