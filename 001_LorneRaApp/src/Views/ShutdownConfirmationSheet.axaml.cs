@@ -7,7 +7,7 @@ namespace LorneRa.App.Views;
 public partial class ShutdownConfirmationSheet : UserControl
 {
     /// <summary>
-    /// The bindings are compiled against MainWindowViewModel, so the DataContext must be one.
+    /// The bindings are compiled against ShutdownConfirmationViewModel, so the DataContext must be one.
     /// </summary>
     public ShutdownConfirmationSheet()
     {

@@ -6,7 +6,7 @@ public partial class StoreReviewPromptView : UserControl
 {
     public StoreReviewPromptView()
     {
-        // Loads the markup; its compiled bindings expect a MainWindowViewModel DataContext.
+        // Loads the markup; its compiled bindings expect a StoreReviewPromptViewModel DataContext.
         InitializeComponent();
     }
 }
