@@ -75,22 +75,24 @@ public sealed class DiscoveryRulesTests
     }
 
     [Fact]
-    public void Merge_keeps_one_app_per_stable_key_preferring_the_one_whose_share_url_names_its_port()
+    public void Merge_keeps_one_app_per_origin_preferring_the_one_whose_share_url_names_its_port()
     {
-        (LocalApp, HttpProbeResult) Entry(int port, string shareUrl, string? fingerprint, int score) =>
+        (LocalApp, HttpProbeResult) Entry(int port, string shareUrl, string? fingerprint) =>
             (new LocalApp { Port = port, ShareUrl = shareUrl, Fingerprint = fingerprint, Name = $"app {port}" },
-             new HttpProbeResult { Confidence = new AppConfidenceScore { Value = score } });
+             new HttpProbeResult { Confidence = new AppConfidenceScore { Value = 85 } });
 
         var merged = new AppMergeService().Deduplicate(
         [
-            Entry(5173, "http://127.0.0.1:5174", "vite-app", 95),
-            Entry(5174, "http://localhost:5174", "vite-app", 85),
-            Entry(8080, "http://127.0.0.1:8080", null, 80),
-            Entry(8081, "http://127.0.0.1:8081", null, 80)
+            Entry(5000, "https://127.0.0.1:5001", "shop"),
+            Entry(5001, "https://127.0.0.1:5001", "shop"),
+            Entry(5173, "http://127.0.0.1:5173", "vite-app"),
+            Entry(5174, "http://127.0.0.1:5174", "vite-app")
         ]);
 
-        Assert.Equal([5174, 8080, 8081], merged.Select(app => app.Port).Order());
-        Assert.Equal("port:8080", LocalAppIdentity.GetStableKey(merged.Single(app => app.Port == 8080)));
+        // Same-key apps on other origins stay for the list to group; their key is the fingerprint.
+        Assert.Equal([5001, 5173, 5174], merged.Select(app => app.Port).Order());
+        Assert.Equal("fingerprint:vite-app", LocalAppIdentity.GetStableKey(merged.Single(app => app.Port == 5174)));
+        Assert.Equal("port:8080", LocalAppIdentity.GetStableKey(new LocalApp { Port = 8080 }));
     }
 
     [Theory]

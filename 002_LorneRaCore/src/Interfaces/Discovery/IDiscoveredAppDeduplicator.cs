@@ -5,7 +5,7 @@ namespace LorneRa.Core.Interfaces.Discovery;
 public interface IDiscoveredAppDeduplicator
 {
     /// <summary>
-    /// Keeps one app per stable key.
+    /// Keeps one app per origin (share URL).
     /// </summary>
     IReadOnlyList<LocalApp> Deduplicate(IReadOnlyList<(LocalApp App, HttpProbeResult Probe)> results);
 }
