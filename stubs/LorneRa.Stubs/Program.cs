@@ -176,7 +176,9 @@ launcher = Encoding.UTF8.GetBytes(
     "#!/usr/bin/env bash\n" +
     "# cloudflared stand-in launcher, served by LorneRa.Stubs as the cloudflared release asset.\n" +
     $"export LORNERA_STUB_URL=\"${{LORNERA_STUB_URL:-{serverUrl}}}\"\n" +
-    $"exec \"{DotnetHost()}\" \"{cloudflaredDll}\" \"$@\"\n");
+    // The apphost keeps the process name "cloudflared", as the app's discovery expects of it.
+    $"export DOTNET_ROOT=\"${{DOTNET_ROOT:-{Path.GetDirectoryName(DotnetHost())}}}\"\n" +
+    $"exec \"{Path.ChangeExtension(cloudflaredDll, null)}\" \"$@\"\n");
 Console.WriteLine($"LorneRa.Stubs listening on {serverUrl} (cloudflared stand-in {releaseTag}: {cloudflaredDll})");
 await app.WaitForShutdownAsync();
 return 0;
