@@ -10,12 +10,15 @@ namespace CompiledAvaloniaXaml
         /// </summary>
         public static void PopulateTheme(global::System.IServiceProvider serviceProvider, global::Avalonia.Styling.Styles styles)
         {
-            styles.Add((global::Avalonia.Styling.IStyle)byo(serviceProvider));
-            styles.Add((global::Avalonia.Styling.IStyle)byq(serviceProvider));
-            styles.Add((global::Avalonia.Styling.IStyle)bys(serviceProvider));
-            styles.Add((global::Avalonia.Styling.IStyle)byu(serviceProvider));
-            styles.Add((global::Avalonia.Styling.IStyle)byw(serviceProvider));
-            styles.Add((global::Avalonia.Styling.IStyle)byy(serviceProvider));
+            styles.Add(new global::Avalonia.Themes.Fluent.FluentTheme());
+            styles.Add(new global::Avalonia.Markup.Xaml.Styling.StyleInclude(serviceProvider)
+            {
+                Source = new global::System.Uri("/Styles/Layout.axaml", global::System.UriKind.Relative)
+            });
+            styles.Add(new global::Avalonia.Markup.Xaml.Styling.StyleInclude(serviceProvider)
+            {
+                Source = new global::System.Uri("/Styles/ShutdownSheetStyles.axaml", global::System.UriKind.Relative)
+            });
 
             var textBoxStyle = new global::Avalonia.Styling.Style
             {

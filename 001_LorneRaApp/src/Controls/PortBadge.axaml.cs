@@ -4,7 +4,7 @@ using Avalonia.Markup.Xaml;
 
 namespace LorneRa.App.Controls;
 
-public class PortBadge : UserControl
+public partial class PortBadge : UserControl
 {
     /// <summary>
     /// Until set, the badge shows 0; being styled lets the XAML binding follow changes.

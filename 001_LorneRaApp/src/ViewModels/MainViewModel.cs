@@ -779,6 +779,6 @@ public class MainViewModel : ViewModelBase
     /// </summary>
     private static bool IsTopWindowPlacement(TrayWindowPlacement placement)
     {
-        return placement is TrayWindowPlacement.TopCenter or TrayWindowPlacement.TopRight;
+        return placement is TrayWindowPlacement.TopLeft or TrayWindowPlacement.TopRight;
     }
 }
