@@ -3,7 +3,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 namespace LorneRa.App.ViewModels;
 
 /// <summary>
-/// Base of every view model the shell shows; the view locator finds each one's view by name.
+/// The base of every view model: property change notification through the MVVM toolkit.
 /// </summary>
 public abstract class ViewModelBase : ObservableObject
 {
