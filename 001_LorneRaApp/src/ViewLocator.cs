@@ -12,9 +12,9 @@ public sealed class ViewLocator : IDataTemplate
 {
     private const string ViewModelSuffix = "ViewModel";
 
-    private static readonly Dictionary<Type, string> ViewNameOverrides = new()
+    private static readonly Dictionary<string, string> ViewNameOverrides = new(StringComparer.Ordinal)
     {
-        [typeof(ShutdownConfirmationViewModel)] = "LorneRa.App.Views.ShutdownConfirmationSheet",
+        ["LorneRa.App.ViewModels.ShutdownConfirmationViewModel"] = "LorneRa.App.Views.ShutdownConfirmationSheet",
     };
 
     public Control? Build(object? data)
@@ -25,7 +25,7 @@ public sealed class ViewLocator : IDataTemplate
         }
 
         var viewModelType = data.GetType();
-        var viewName = ViewNameOverrides.TryGetValue(viewModelType, out var overrideName)
+        var viewName = ViewNameOverrides.TryGetValue(viewModelType.FullName ?? string.Empty, out var overrideName)
             ? overrideName
             : GetViewName(viewModelType);
         var viewType = viewName is null ? null : viewModelType.Assembly.GetType(viewName);
