@@ -18,7 +18,7 @@ public sealed partial class CustomUrlHostnameStepViewModel : CustomUrlStepViewMo
     /// is still current.
     /// </summary>
     private int _hostnameCheckVersion;
-    private CustomDomainHostnameCheckStatus _hostnameStatus = CustomDomainHostnameCheckStatus.None;
+    private CustomDomainHostnameCheckStatus _hostnameStatus = CustomDomainHostnameCheckStatus.Empty;
 
     [ObservableProperty]
     private string _hostnameLabel = string.Empty;
@@ -37,7 +37,7 @@ public sealed partial class CustomUrlHostnameStepViewModel : CustomUrlStepViewMo
     {
         _provider = provider;
         SelectedZone = selectedZone;
-        // The label starts empty, so this only sets the None status and starts no provider call.
+        // The label starts empty, so this only sets the Empty status and starts no provider call.
         ScheduleHostnameCheck();
     }
 
@@ -58,12 +58,12 @@ public sealed partial class CustomUrlHostnameStepViewModel : CustomUrlStepViewMo
     public bool IsHostnameAvailable => _hostnameStatus == CustomDomainHostnameCheckStatus.Available;
 
     public bool IsHostnameUnavailable =>
-        _hostnameStatus == CustomDomainHostnameCheckStatus.InUse
-        || _hostnameStatus == CustomDomainHostnameCheckStatus.WorkerReference;
+        _hostnameStatus == CustomDomainHostnameCheckStatus.ExternallyManaged
+        || _hostnameStatus == CustomDomainHostnameCheckStatus.ManagedByLorneRa;
 
     public bool HasHostnameValidationError =>
-        _hostnameStatus == CustomDomainHostnameCheckStatus.InvalidFormat
-        || _hostnameStatus == CustomDomainHostnameCheckStatus.Failed;
+        _hostnameStatus == CustomDomainHostnameCheckStatus.Invalid
+        || _hostnameStatus == CustomDomainHostnameCheckStatus.Error;
 
     public string HostnamePreview
     {
@@ -127,7 +127,7 @@ public sealed partial class CustomUrlHostnameStepViewModel : CustomUrlStepViewMo
         var label = NormalizedHostnameLabel;
         if (string.IsNullOrWhiteSpace(label))
         {
-            SetHostnameStatus(CustomDomainHostnameCheckStatus.None, null);
+            SetHostnameStatus(CustomDomainHostnameCheckStatus.Empty, null);
             return;
         }
 
@@ -163,12 +163,12 @@ public sealed partial class CustomUrlHostnameStepViewModel : CustomUrlStepViewMo
         catch
         {
             // Failures from superseded checks are dropped, so only the current check can report
-            // Failed.
+            // Error.
             if (version != _hostnameCheckVersion)
                 return;
 
             CheckedFullHostname = null;
-            SetHostnameStatus(CustomDomainHostnameCheckStatus.Failed, "Failed to check hostname right now.");
+            SetHostnameStatus(CustomDomainHostnameCheckStatus.Error, "Failed to check hostname right now.");
         }
     }
 

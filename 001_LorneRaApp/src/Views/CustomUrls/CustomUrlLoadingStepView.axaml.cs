@@ -6,7 +6,7 @@ public partial class CustomUrlLoadingStepView : UserControl
 {
     public CustomUrlLoadingStepView()
     {
-        // Loads the markup; its uncompiled LoadingMessage binding resolves from DataContext at
+        // Loads the markup; its uncompiled ProgressMessage binding resolves from DataContext at
         // runtime.
         InitializeComponent();
     }

@@ -6,7 +6,7 @@ public partial class CustomUrlSuccessStepView : UserControl
 {
     public CustomUrlSuccessStepView()
     {
-        // Builds the XAML layout; the link text binds CustomUrl from DataContext.
+        // Builds the XAML layout; the link text binds PublishedUrl from DataContext.
         InitializeComponent();
     }
 }
