@@ -19,11 +19,6 @@ public sealed class ProxyLocalResponseWriter : IProxyLocalResponseWriter
     /// </summary>
     internal const string ReadinessMarker = "lornera-proxy-ready";
 
-    // Where the password form posts and the names of its fields, as ProxyPasswordAccessGate reads them.
-    private const string PasswordPath = "/__lornera/password";
-    private const string PasswordFieldName = "password";
-    private const string ReturnUrlFieldName = "returnUrl";
-
     public Task WriteReadinessAsync(
         HttpListenerRequest request,
         HttpListenerResponse response,
@@ -66,9 +61,9 @@ public sealed class ProxyLocalResponseWriter : IProxyLocalResponseWriter
         var form =
             $"""
             {error}
-            <form method="post" action="{PasswordPath}">
-              <input type="hidden" name="{ReturnUrlFieldName}" value="{WebUtility.HtmlEncode(returnUrl)}">
-              <input type="password" name="{PasswordFieldName}" aria-label="Password" placeholder="Password" autocomplete="current-password" required autofocus>
+            <form method="post" action="{ProxyPasswordAccessGate.PasswordPath}">
+              <input type="hidden" name="{ProxyPasswordAccessGate.ReturnUrlFieldName}" value="{WebUtility.HtmlEncode(returnUrl)}">
+              <input type="password" name="{ProxyPasswordAccessGate.PasswordFieldName}" aria-label="Password" placeholder="Password" autocomplete="current-password" required autofocus>
               <button type="submit">Continue</button>
             </form>
             """;

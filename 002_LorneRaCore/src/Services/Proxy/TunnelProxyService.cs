@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 using LorneRa.Core.Interfaces.Tunnel;
 using LorneRa.Core.Models.Tunnel;
+using LorneRa.Core.Services.Tunnel;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 
@@ -51,16 +52,31 @@ public sealed class TunnelProxyService : ITunnelProxyService, IDisposable
     private string? _origin;
 
     public TunnelProxyService()
+        : this(new ProxyLocalResponseWriter(), new ProxyClientIdentityProvider())
+    {
+    }
+
+    /// <summary>
+    /// The parts the parameterless constructor shares between the proxy and its password gate.
+    /// </summary>
+    private TunnelProxyService(
+        ProxyLocalResponseWriter localResponseWriter,
+        ProxyClientIdentityProvider clientIdentityProvider)
         : this(
             new TunnelProxyRouteStore(),
             new HttpProxyHandler(),
             new WebSocketProxyHandler(),
             NullProxyLogger.Instance,
-            new ProxyLocalResponseWriter(),
-            NullProxyAccessGate.Instance,
+            localResponseWriter,
+            new ProxyPasswordAccessGate(
+                localResponseWriter,
+                new ProxyPasswordAttemptLimiter(TimeProvider.System, new TunnelPasswordAttemptPolicy()),
+                new TunnelPasswordProtectionService(new TunnelPasswordAttemptPolicy(), new TunnelPasswordSessionPolicy()),
+                clientIdentityProvider,
+                TimeProvider.System),
             NullLogger<TunnelProxyService>.Instance,
             new PublicLinkTrafficStatsService(TimeProvider.System),
-            new ProxyClientIdentityProvider())
+            clientIdentityProvider)
     {
     }
 
