@@ -18,7 +18,7 @@ namespace LorneRa.Core.Services.Proxy;
 /// <remarks>
 /// HttpListener only serves a Host its prefix names, and public host names are not known in
 /// advance, so the prefix is a wildcard; the managed listener then binds every interface. Only
-/// loopback callers (cloudflared on this machine) are served; any other connection is cut.
+/// loopback callers (cloudflared on this machine) are served; any other caller gets 403.
 /// </remarks>
 public sealed class TunnelProxyService : ITunnelProxyService, IDisposable
 {
@@ -227,7 +227,8 @@ public sealed class TunnelProxyService : ITunnelProxyService, IDisposable
         {
             if (request.RemoteEndPoint is not { } remote || !IsLoopback(remote.Address))
             {
-                response.Abort();
+                response.StatusCode = (int)HttpStatusCode.Forbidden;
+                response.ContentLength64 = 0;
                 return;
             }
 
@@ -282,6 +283,15 @@ public sealed class TunnelProxyService : ITunnelProxyService, IDisposable
             if (!lifetimeToken.IsCancellationRequested && exception is not OperationCanceledException)
             {
                 _proxyLogger.LogError("Proxy request failed.", exception);
+            }
+
+            try
+            {
+                // Sent only when nothing was sent yet; the listener writes the headers on close.
+                response.StatusCode = (int)HttpStatusCode.BadGateway;
+            }
+            catch (InvalidOperationException)
+            {
             }
 
             try
