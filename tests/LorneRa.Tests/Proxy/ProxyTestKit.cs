@@ -1,8 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Net.WebSockets;
-using LorneRa.Core.Interfaces.Tunnel;
-using LorneRa.Core.Models.Tunnel;
 using LorneRa.Core.Services.Proxy;
 using LorneRa.Core.Services.Tunnel;
 using LorneRa.Tests.Tunnel;

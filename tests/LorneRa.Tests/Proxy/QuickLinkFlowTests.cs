@@ -1,4 +1,3 @@
-using System.Text.RegularExpressions;
 using LorneRa.Core.Interfaces.Storage;
 using LorneRa.Core.Interfaces.Tunnel;
 using LorneRa.Core.Models.Tunnel;
