@@ -7,7 +7,7 @@ namespace LorneRa.App.Services.Host.AppInstance;
 /// Hooks the coordinator's activation event to the tray popup; Start and Dispose are idempotent,
 /// guarded by _isStarted.
 /// </summary>
-public sealed class AppInstanceActivationService : IAppInstanceActivationService
+public sealed class AppInstanceActivationService : IAppInstanceActivationService, IDisposable
 {
     private readonly IAppInstanceCoordinator _instanceCoordinator;
     private readonly ITrayPopupService _popupService;
