@@ -7,7 +7,7 @@ namespace LorneRa.App.Views;
 public partial class TunnelLimitInfoView : UserControl
 {
     /// <summary>
-    /// DataContext is inherited; compiled bindings expect MainWindowViewModel.
+    /// DataContext is inherited; compiled bindings expect TunnelLimitInfoViewModel.
     /// </summary>
     public TunnelLimitInfoView()
     {
