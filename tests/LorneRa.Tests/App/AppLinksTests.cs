@@ -28,6 +28,7 @@ public sealed class AppLinksTests : IAsyncDisposable
     private readonly TunnelProxyService _proxy = new();
     private readonly TunnelService _tunnels;
     private readonly AppItemViewModelFactory _rows;
+    private readonly List<AppItemViewModel> _created = [];
 
     public AppLinksTests()
     {
@@ -81,7 +82,7 @@ public sealed class AppLinksTests : IAsyncDisposable
     [Fact]
     public async Task DiscoveredAppBecomesARowThatGoesLiveWithItsLinkAndOfflineAgain()
     {
-        var row = _rows.Create(new LocalApp { Name = "Vite", Port = 5173 });
+        var row = Row("Vite", 5173);
         var list = new AppListViewModel([row]);
 
         Assert.Same(row, Assert.Single(list.Apps));
@@ -111,7 +112,7 @@ public sealed class AppLinksTests : IAsyncDisposable
     {
         _edge.StartFailure = new InvalidOperationException(
             "ERR Error unmarshaling QuickTunnel response: error code: 1015 status_code=\"429 Too Many Requests\"");
-        var row = _rows.Create(new LocalApp { Name = "Api", Port = 8080 });
+        var row = Row("Api", 8080);
 
         await row.ToggleCommand.ExecuteAsync(null);
 
@@ -145,7 +146,7 @@ public sealed class AppLinksTests : IAsyncDisposable
                 },
                 "Cloudflare could not create the quick tunnel.")
             : new IOException("cloudflared could not be started.");
-        var row = _rows.Create(new LocalApp { Name = "Api", Port = 8080 });
+        var row = Row("Api", 8080);
 
         await row.ToggleCommand.ExecuteAsync(null);
 
@@ -160,7 +161,7 @@ public sealed class AppLinksTests : IAsyncDisposable
     public async Task FourthStartOpensTheThreeLinkLimitSheet()
     {
         var rows = Enumerable.Range(5001, 4)
-            .Select(port => _rows.Create(new LocalApp { Name = $"App {port}", Port = port }))
+            .Select(port => Row($"App {port}", port))
             .ToArray();
 
         foreach (var row in rows)
@@ -178,7 +179,7 @@ public sealed class AppLinksTests : IAsyncDisposable
     [Fact]
     public async Task LinkWithALifetimeStopsWhenItEnds()
     {
-        var row = _rows.Create(new LocalApp { Name = "Docs", Port = 4000 });
+        var row = Row("Docs", 4000);
         _edge.Lifetime = LinkLifetimeSettings.Create(true, LinkLifetimePresetKind.OneHour, 0, 0, 0);
         await row.EditExpiryCommand.ExecuteAsync(null);
         Assert.True(row.HasExpiry);
@@ -202,8 +203,17 @@ public sealed class AppLinksTests : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
+        // Disposing a row ends its traffic refresh, as when its app leaves the list.
+        _created.ForEach(row => row.Dispose());
         await _tunnels.StopAllAsync();
         _proxy.Dispose();
+    }
+
+    private AppItemViewModel Row(string name, int port)
+    {
+        var row = _rows.Create(new LocalApp { Name = name, Port = port });
+        _created.Add(row);
+        return row;
     }
 
     /// <summary>
