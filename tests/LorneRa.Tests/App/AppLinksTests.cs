@@ -7,6 +7,7 @@ using LorneRa.App.Services.AppLinks;
 using LorneRa.App.Services.Notifications;
 using LorneRa.App.Services.ViewModels;
 using LorneRa.App.ViewModels;
+using LorneRa.Core.Interfaces.Discovery;
 using LorneRa.Core.Interfaces.Tunnel;
 using LorneRa.Core.Models.Discovery;
 using LorneRa.Core.Models.Tunnel;
@@ -66,6 +67,7 @@ public sealed class AppLinksTests : IAsyncDisposable
             _edge,
             _edge,
             toasts,
+            _edge,
             _edge);
         _rows = new AppItemViewModelFactory(links, gate, new PublicLinkTrafficStatsService(TimeProvider.System), _edge);
     }
@@ -95,6 +97,7 @@ public sealed class AppLinksTests : IAsyncDisposable
         Assert.Equal("https://app-5173.trycloudflare.com", row.PublicUrl);
         Assert.Equal(("Live", "Stop"), (row.StatusText, row.ToggleLabel));
         Assert.Equal(1, _edge.PublicLinkStarts);
+        Assert.Contains(5173, _edge.PublishedPorts);
         Assert.True(Assert.Single(await _tunnels.GetActiveTunnelsAsync()).IsShareActive);
 
         await row.CopyLinkCommand.ExecuteAsync(null);
@@ -241,7 +244,8 @@ public sealed class AppLinksTests : IAsyncDisposable
         ITunnelBinaryManager, ITunnelProcessCleaner, IPublicUrlReadinessProbe, ITunnelRateLimitStore,
         ICustomUrlViewService, IPasswordProtectionViewService, ILinkLifetimeViewService,
         IPublicLinkExpirationScheduler, IPublicLinkVerificationController, IPublicLinkInfoService,
-        IQrCodeViewService, IReviewPromptService, IClipboardService, IBrowserService, IUiDispatcher
+        IQrCodeViewService, IReviewPromptService, IClipboardService, IBrowserService, IUiDispatcher,
+        IPublishedPortHistoryService
     {
         private TunnelRateLimitState _rateLimit = new();
 
@@ -340,5 +344,16 @@ public sealed class AppLinksTests : IAsyncDisposable
         /// Runs the work at once, as the UI thread would when nothing else is queued.
         /// </summary>
         public void Post(Action action) => action();
+
+        public HashSet<int> PublishedPorts { get; } = [];
+
+        public Task<IReadOnlySet<int>> GetPublishedPortsAsync(CancellationToken cancellationToken = default) =>
+            Task.FromResult<IReadOnlySet<int>>(PublishedPorts);
+
+        public Task RecordPublishedPortAsync(int port, CancellationToken cancellationToken = default)
+        {
+            PublishedPorts.Add(port);
+            return Task.CompletedTask;
+        }
     }
 }

@@ -3,6 +3,7 @@ using LorneRa.App.Interfaces.Host;
 using LorneRa.App.Interfaces.Notifications;
 using LorneRa.App.Interfaces.Reviews;
 using LorneRa.App.Models.AppLinks;
+using LorneRa.Core.Interfaces.Discovery;
 using LorneRa.Core.Interfaces.Tunnel;
 using LorneRa.Core.Models.Discovery;
 using LorneRa.Core.Models.Tunnel;
@@ -36,6 +37,7 @@ public sealed class AppLinkService : IAppLinkService
     private readonly IBrowserService _browserService;
     private readonly IToastService _toastService;
     private readonly IUiDispatcher _uiDispatcher;
+    private readonly IPublishedPortHistoryService _publishedPortHistoryService;
     private readonly Dictionary<string, LiveLink> _links = new(StringComparer.Ordinal);
 
     public AppLinkService(
@@ -55,7 +57,8 @@ public sealed class AppLinkService : IAppLinkService
         IClipboardService clipboardService,
         IBrowserService browserService,
         IToastService toastService,
-        IUiDispatcher uiDispatcher)
+        IUiDispatcher uiDispatcher,
+        IPublishedPortHistoryService publishedPortHistoryService)
     {
         _startGate = startGate;
         _setupService = setupService;
@@ -74,6 +77,7 @@ public sealed class AppLinkService : IAppLinkService
         _browserService = browserService;
         _toastService = toastService;
         _uiDispatcher = uiDispatcher;
+        _publishedPortHistoryService = publishedPortHistoryService;
     }
 
     public event Action<string>? LinkChanged;
@@ -126,7 +130,13 @@ public sealed class AppLinkService : IAppLinkService
             ScheduleExpiration(stableKey, link, settings.LinkLifetime);
             StartVerification(stableKey, link, settings.PasswordProtection.IsEnabled);
             _reviewPromptService.RecordSuccessfulPublicLinkStart();
+            await _publishedPortHistoryService.RecordPublishedPortAsync(app.Port);
             return true;
+        }
+        catch (OperationCanceledException) when (mode == AppPublishMode.CustomUrl)
+        {
+            // The custom URL flow was closed before it published.
+            return false;
         }
         catch (Exception exception)
         {
