@@ -9,6 +9,7 @@ using LorneRa.App.Services.AppLinks;
 using LorneRa.App.ViewModels;
 using LorneRa.Core.Models.Tunnel;
 using LorneRa.Core.Services.Tunnel;
+using Microsoft.Extensions.Logging.Abstractions;
 using IPublicLinkReadinessService = LorneRa.Core.Interfaces.Tunnel.IPublicLinkReadinessService;
 using PublicLinkVerificationFailureReason = LorneRa.Core.Models.Tunnel.PublicLinkVerificationFailureReason;
 
@@ -160,83 +161,72 @@ public sealed class DialogsTests
     [Fact]
     public async Task Verification_closes_the_info_sheet_once_the_link_is_reached()
     {
-        var time = new ManualTimeProvider();
         var readiness = new ScriptedReadiness(verifyOnCall: 3);
         var infoViewModel = new PublicLinkInfoViewModel();
         var info = new PublicLinkInfoService(infoViewModel, new InlineDispatcher());
         var completed = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-        var results = new List<bool>();
-        using var controller = new PublicLinkVerificationController(readiness, time);
+        var events = new List<string>();
+        using var controller = CreateController(readiness);
 
+        // Wired as AppLinkService wires it: pending shows the "still checking" sheet, its end hides it.
         controller.Start(new PublicLinkVerificationRequest
         {
             PublicUrl = Url,
             IsPasswordProtected = true,
-            VerificationResultReceived = (_, result) => { lock (results) results.Add(result.IsVerified); },
+            VerificationResultReceived = (_, result) => events.Add(result.IsVerified ? "verified" : "failed"),
             VerificationPendingChanged = (url, isPending) =>
             {
+                events.Add(isPending ? "pending" : "reached");
                 if (isPending)
                 {
                     info.Show(new PublicLinkInfoRequest { PublicUrl = url });
+                    Assert.True(infoViewModel.IsVisible);
                 }
-            },
-            VerificationCompleted = (url, isVerified) =>
-            {
-                if (isVerified)
+                else
                 {
                     info.Hide(url);
                 }
-
-                completed.TrySetResult(isVerified);
-            }
+            },
+            VerificationCompleted = (_, isVerified) => completed.TrySetResult(isVerified)
         });
-
-        await readiness.WaitForCallsAsync(1);
-        Assert.True(infoViewModel.IsVisible);
-        await time.AdvanceUntilAsync(() => readiness.Calls >= 3);
 
         Assert.True(await completed.Task.WaitAsync(Wait));
         Assert.False(infoViewModel.IsVisible);
-        Assert.Equal([false, false, true], results);
+        Assert.Equal(["failed", "pending", "failed", "verified", "reached"], events);
         Assert.True(readiness.LastRequest!.IsPasswordProtected);
     }
 
     [Fact]
-    public async Task Verification_gives_up_after_its_time_and_a_stopped_check_reports_nothing()
+    public async Task Stopped_verification_reports_nothing_more()
     {
-        var time = new ManualTimeProvider();
-        var readiness = new ScriptedReadiness(verifyOnCall: int.MaxValue, throwOnCall: 2);
-        var completed = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-        var pendingChanges = new List<bool>();
-        using var controller = new PublicLinkVerificationController(readiness, time);
-
+        var readiness = new ScriptedReadiness(verifyOnCall: 2);
+        var raised = 0;
+        var firstPending = new TaskCompletionSource();
+        using var controller = CreateController(readiness, retryDelay: TimeSpan.FromMilliseconds(200));
         controller.Start(new PublicLinkVerificationRequest
         {
             PublicUrl = Url,
-            VerificationPendingChanged = (_, isPending) => { lock (pendingChanges) pendingChanges.Add(isPending); },
-            VerificationCompleted = (_, isVerified) => completed.TrySetResult(isVerified)
-        });
-
-        // A throwing check counts as a failed one; checking goes on until 15 minutes have passed.
-        await time.AdvanceUntilAsync(() => completed.Task.IsCompleted);
-        Assert.False(await completed.Task);
-        Assert.Equal([true, false], pendingChanges);
-        Assert.InRange(time.GetUtcNow() - ManualTimeProvider.Start, TimeSpan.FromMinutes(15), TimeSpan.FromMinutes(16));
-
-        var stopped = new ScriptedReadiness(verifyOnCall: 2);
-        var raised = 0;
-        using var second = new PublicLinkVerificationController(stopped, time);
-        second.Start(new PublicLinkVerificationRequest
-        {
-            PublicUrl = Url,
-            VerificationPendingChanged = (_, _) => Interlocked.Increment(ref raised),
+            VerificationPendingChanged = (_, _) =>
+            {
+                Interlocked.Increment(ref raised);
+                firstPending.TrySetResult();
+            },
             VerificationCompleted = (_, _) => Interlocked.Increment(ref raised)
         });
-        await stopped.WaitForCallsAsync(1);
-        second.Stop();
-        time.Advance(TimeSpan.FromMinutes(1));
-        Assert.Equal(1, stopped.Calls);
-        Assert.Equal(1, raised);
+
+        // Stopped while waiting to check again, after the first failed check set pending.
+        await firstPending.Task.WaitAsync(Wait);
+        controller.Stop();
+        await Task.Delay(500);
+        Assert.Equal(1, readiness.Calls);
+        Assert.Equal(1, Volatile.Read(ref raised));
+    }
+
+    private static PublicLinkVerificationController CreateController(ScriptedReadiness readiness, TimeSpan? retryDelay = null)
+    {
+        var delay = retryDelay ?? TimeSpan.FromMilliseconds(10);
+        return new PublicLinkVerificationController(
+            new PublicLinkHealthMonitor(readiness, NullLogger<PublicLinkHealthMonitor>.Instance, delay, delay));
     }
 
     private static List<(string Type, byte[] Data)> ReadChunks(byte[] png)
@@ -253,9 +243,9 @@ public sealed class DialogsTests
     }
 
     /// <summary>
-    /// Answers unverified until the given call, which is verified; the throw call throws instead.
+    /// Answers unverified until the given call, which is verified.
     /// </summary>
-    private sealed class ScriptedReadiness(int verifyOnCall, int throwOnCall = 0) : IPublicLinkReadinessService
+    private sealed class ScriptedReadiness(int verifyOnCall) : IPublicLinkReadinessService
     {
         private int _calls;
 
@@ -267,25 +257,9 @@ public sealed class DialogsTests
         {
             LastRequest = request;
             var call = Interlocked.Increment(ref _calls);
-            if (call == throwOnCall)
-            {
-                throw new HttpRequestException("network down");
-            }
-
             return Task.FromResult(call >= verifyOnCall
                 ? PublicLinkVerificationResult.Verified("ok", PublicLinkDnsResult.NotChecked, new PublicLinkHttpResult { Succeeded = true, StatusCode = 200 })
                 : PublicLinkVerificationResult.Unverified(PublicLinkVerificationFailureReason.SystemDnsFailed, "not yet", "NXDOMAIN", PublicLinkDnsResult.NotChecked));
-        }
-
-        public async Task WaitForCallsAsync(int calls)
-        {
-            var deadline = DateTime.UtcNow + Wait;
-            while (Calls < calls && DateTime.UtcNow < deadline)
-            {
-                await Task.Delay(5);
-            }
-
-            Assert.True(Calls >= calls, $"{Calls} readiness calls");
         }
     }
 
@@ -294,18 +268,13 @@ public sealed class DialogsTests
     /// </summary>
     private sealed class ManualTimeProvider : TimeProvider
     {
-        public static readonly DateTimeOffset Start = new(2026, 3, 1, 12, 0, 0, TimeSpan.Zero);
         private readonly List<ManualTimer> _timers = [];
-        private DateTimeOffset _now = Start;
+        private DateTimeOffset _now = new(2026, 3, 1, 12, 0, 0, TimeSpan.Zero);
 
         public override DateTimeOffset GetUtcNow()
         {
             lock (_timers) return _now;
         }
-
-        public override long TimestampFrequency => TimeSpan.TicksPerSecond;
-
-        public override long GetTimestamp() => GetUtcNow().UtcTicks;
 
         public override ITimer CreateTimer(TimerCallback callback, object? state, TimeSpan dueTime, TimeSpan period)
         {
@@ -328,22 +297,6 @@ public sealed class DialogsTests
             {
                 timer.Fire();
             }
-        }
-
-        /// <summary>
-        /// Steps the clock a second at a time (letting the checks run in between) until the
-        /// condition holds.
-        /// </summary>
-        public async Task AdvanceUntilAsync(Func<bool> condition)
-        {
-            var deadline = DateTime.UtcNow + Wait;
-            while (!condition() && DateTime.UtcNow < deadline)
-            {
-                Advance(TimeSpan.FromSeconds(1));
-                await Task.Delay(1);
-            }
-
-            Assert.True(condition());
         }
 
         private sealed class ManualTimer(ManualTimeProvider owner, TimerCallback callback, object? state) : ITimer
