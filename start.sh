@@ -13,11 +13,13 @@ if [ ${#need[@]} -gt 0 ]; then
   sudo=""; [ "$(id -u)" = 0 ] || sudo="sudo"
   $sudo apt-get update -qq && $sudo apt-get install -y -qq "${need[@]}" xauth dbus-x11 >/dev/null
 fi
-dotnet build "$here/001_LorneRaApp/LorneRa.App.csproj" -nologo -v q
+dotnet build "$here/001_LorneRaApp/LorneRa.App.csproj" -nologo -v q -clp:ErrorsOnly
 eval "$("$here/stubs/start-stubs.sh" "${LORNERA_STUB_PORT:-0}")"
 trap 'kill "$LORNERA_STUBS_PID" 2>/dev/null || true' EXIT
-mkdir -p "$HOME/.local/share/keyrings"
+# The keyring lives in a folder of its own, so its password is always this one.
+export LORNERA_KEYRING_HOME="$HOME/.local/share/lornera-start"
+mkdir -p "$LORNERA_KEYRING_HOME/keyrings"
 dbus-run-session -- bash -c '
-  echo -n lornera | gnome-keyring-daemon --unlock --components=secrets --daemonize >/dev/null
+  echo -n lornera | XDG_DATA_HOME="$LORNERA_KEYRING_HOME" gnome-keyring-daemon --unlock --components=secrets --daemonize >/dev/null
   exec xvfb-run -a -s "-screen 0 1280x800x24" dotnet "$0/001_LorneRaApp/bin/Debug/net10.0/LorneRa.App.dll" "$@"
 ' "$here" "$@"
