@@ -6,6 +6,7 @@ using LorneRa.Core.Models.Tunnel;
 using LorneRa.Hosting.Interfaces.CustomDomains;
 using LorneRa.Hosting.Interfaces.Sharing;
 using LorneRa.Hosting.Services.CustomDomains.Cloudflare;
+using LorneRa.Tests.Hosting;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace LorneRa.Tests.App;
@@ -137,25 +138,5 @@ public sealed class SettingsActionsTests : IDisposable
 
         public Task UpdatePasswordProtectionAsync(int port, TunnelPasswordProtection passwordProtection) =>
             throw new InvalidOperationException("not expected");
-    }
-
-    private sealed class MemoryCredentialStore : ICustomDomainCredentialStore
-    {
-        public Dictionary<string, string> Tokens { get; } = [];
-
-        public Task<string?> GetTokenAsync(string providerId, CancellationToken cancellationToken = default) =>
-            Task.FromResult(Tokens.GetValueOrDefault(providerId));
-
-        public Task SaveTokenAsync(string providerId, string token, CancellationToken cancellationToken = default)
-        {
-            Tokens[providerId] = token;
-            return Task.CompletedTask;
-        }
-
-        public Task DeleteTokenAsync(string providerId, CancellationToken cancellationToken = default)
-        {
-            Tokens.Remove(providerId);
-            return Task.CompletedTask;
-        }
     }
 }
