@@ -6,15 +6,16 @@
 set -euo pipefail
 here="$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)"
 need=()
-for tool in xvfb-run:xvfb dbus-run-session:dbus gnome-keyring-daemon:gnome-keyring secret-tool:libsecret-tools; do
+for tool in xvfb-run:xvfb xauth:xauth dbus-run-session:dbus gnome-keyring-daemon:gnome-keyring secret-tool:libsecret-tools curl:curl; do
   command -v "${tool%%:*}" >/dev/null || need+=("${tool##*:}")
 done
 if [ ${#need[@]} -gt 0 ]; then
   sudo=""; [ "$(id -u)" = 0 ] || sudo="sudo"
-  $sudo apt-get update -qq && $sudo apt-get install -y -qq "${need[@]}" xauth dbus-x11 >/dev/null
+  $sudo apt-get update -qq && DEBIAN_FRONTEND=noninteractive $sudo apt-get install -y -qq "${need[@]}" dbus-x11 >/dev/null
 fi
 dotnet build "$here/001_LorneRaApp/LorneRa.App.csproj" -nologo -v q -clp:ErrorsOnly
-eval "$("$here/stubs/start-stubs.sh" "${LORNERA_STUB_PORT:-0}")"
+stub_env="$("$here/stubs/start-stubs.sh" "${LORNERA_STUB_PORT:-0}")"
+eval "$stub_env"
 trap 'kill "$LORNERA_STUBS_PID" 2>/dev/null || true' EXIT
 # The keyring lives in a folder of its own, so its password is always this one.
 export LORNERA_KEYRING_HOME="$HOME/.local/share/lornera-start"

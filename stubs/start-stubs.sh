@@ -4,7 +4,7 @@
 # it answers, and prints the settings for the app, so a caller can run:
 #   eval "$(stubs/start-stubs.sh [port])"      # port: default $LORNERA_STUB_PORT or 5199, 0 = any free
 # Extra options for LorneRa.Stubs (--token, --zone, ...) can follow the port. Stop it with
-# kill "$LORNERA_STUBS_PID". Its request log goes to ${TMPDIR:-/tmp}/lornera-stubs-<port>.log.
+# kill "$LORNERA_STUBS_PID". Its request log goes to ${TMPDIR:-/tmp}/lornera-stubs-<port>.<random>.log.
 set -euo pipefail
 here="$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)"
 port="${1:-${LORNERA_STUB_PORT:-5199}}"
@@ -12,7 +12,7 @@ shift || true
 for project in cloudflared/cloudflared.csproj LorneRa.Stubs/LorneRa.Stubs.csproj; do
   out="$(dotnet build "$here/$project" -c Release -nologo -v q 2>&1)" || { echo "$out" >&2; exit 1; }
 done
-log="${TMPDIR:-/tmp}/lornera-stubs-$port.log"
+log="$(mktemp "${TMPDIR:-/tmp}/lornera-stubs-$port.XXXXXX.log")"
 dotnet "$here/LorneRa.Stubs/bin/Release/net10.0/LorneRa.Stubs.dll" --port "$port" \
   --cloudflared-dll "$here/cloudflared/bin/Release/net10.0/cloudflared.dll" "$@" >"$log" 2>&1 &
 pid=$!
