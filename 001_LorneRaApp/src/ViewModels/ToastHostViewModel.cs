@@ -36,10 +36,7 @@ public partial class ToastHostViewModel : ViewModelBase
     {
         // Tests can pass a delay function. Otherwise real time is used.
         _delayAsync = delayAsync ?? Task.Delay;
-        DismissCommand = new RelayCommand(() => IsVisible = false);
     }
-
-    public IRelayCommand DismissCommand { get; }
 
     public bool IsSuccess => Kind == ToastKind.Success;
 

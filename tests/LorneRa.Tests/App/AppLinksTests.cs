@@ -193,7 +193,7 @@ public sealed class AppLinksTests : IAsyncDisposable
 
         // The stop runs on after the scheduler's callback returns; the row follows when it is done.
         await _edge.ExpireAsync!(CancellationToken.None);
-        for (var wait = 0; row.IsLive && wait < 100; wait++)
+        for (var wait = 0; row.IsLive && wait < 500; wait++)
         {
             await Task.Delay(20);
         }

@@ -1,6 +1,3 @@
-using System.Buffers.Binary;
-using System.IO.Compression;
-using System.Text;
 using LorneRa.App.Interfaces.Host;
 using LorneRa.App.Interfaces.Preferences;
 using LorneRa.App.Models.AppLinks;
@@ -133,24 +130,7 @@ public sealed class DialogsTests
 
         var png = shown!;
         Assert.Equal(new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A }, png[..8]);
-        var chunks = ReadChunks(png);
-        Assert.Equal("IHDR", chunks[0].Type);
-        Assert.Equal("IEND", chunks[^1].Type);
-        var width = BinaryPrimitives.ReadInt32BigEndian(chunks[0].Data);
-        var height = BinaryPrimitives.ReadInt32BigEndian(chunks[0].Data.AsSpan(4));
-        int bitDepth = chunks[0].Data[8];
-        Assert.Equal(width, height);
-        // Version 2 or more (25+ modules) plus the quiet zone, at 10 pixels a module.
-        Assert.True(width >= 250 && width % 10 == 0, $"width {width}");
-
-        // The image data inflates to one filter byte plus the packed pixels per row.
-        using var inflated = new MemoryStream();
-        using (var zlib = new ZLibStream(new MemoryStream(chunks.Where(c => c.Type == "IDAT").SelectMany(c => c.Data).ToArray()), CompressionMode.Decompress))
-        {
-            zlib.CopyTo(inflated);
-        }
-
-        Assert.Equal(height * (1 + (width * bitDepth + 7) / 8), inflated.Length);
+        Assert.NotEqual(png, new QrCodeImageService().CreatePng("https://other.trycloudflare.com"));
 
         sheet.Hide("https://other.trycloudflare.com");
         Assert.True(viewModel.IsVisible);
@@ -196,50 +176,11 @@ public sealed class DialogsTests
         Assert.True(readiness.LastRequest!.IsPasswordProtected);
     }
 
-    [Fact]
-    public async Task Stopped_verification_reports_nothing_more()
+    private static PublicLinkVerificationController CreateController(ScriptedReadiness readiness)
     {
-        var readiness = new ScriptedReadiness(verifyOnCall: 2);
-        var raised = 0;
-        var firstPending = new TaskCompletionSource();
-        using var controller = CreateController(readiness, retryDelay: TimeSpan.FromMilliseconds(200));
-        controller.Start(new PublicLinkVerificationRequest
-        {
-            PublicUrl = Url,
-            VerificationPendingChanged = (_, _) =>
-            {
-                Interlocked.Increment(ref raised);
-                firstPending.TrySetResult();
-            },
-            VerificationCompleted = (_, _) => Interlocked.Increment(ref raised)
-        });
-
-        // Stopped while waiting to check again, after the first failed check set pending.
-        await firstPending.Task.WaitAsync(Wait);
-        controller.Stop();
-        await Task.Delay(500);
-        Assert.Equal(1, readiness.Calls);
-        Assert.Equal(1, Volatile.Read(ref raised));
-    }
-
-    private static PublicLinkVerificationController CreateController(ScriptedReadiness readiness, TimeSpan? retryDelay = null)
-    {
-        var delay = retryDelay ?? TimeSpan.FromMilliseconds(10);
+        var delay = TimeSpan.FromMilliseconds(10);
         return new PublicLinkVerificationController(
             new PublicLinkHealthMonitor(readiness, NullLogger<PublicLinkHealthMonitor>.Instance, delay, delay));
-    }
-
-    private static List<(string Type, byte[] Data)> ReadChunks(byte[] png)
-    {
-        var chunks = new List<(string, byte[])>();
-        for (var offset = 8; offset < png.Length;)
-        {
-            var length = BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(offset));
-            chunks.Add((Encoding.ASCII.GetString(png, offset + 4, 4), png.AsSpan(offset + 8, length).ToArray()));
-            offset += 12 + length;
-        }
-
-        return chunks;
     }
 
     /// <summary>

@@ -9,9 +9,11 @@ namespace LorneRa.App.Models.Preferences;
 public sealed class AppUserPreferences
 {
     /// <summary>
-    /// The corner used until the user picks one, and whenever the stored one cannot be read.
+    /// The corner used until the user picks one, and whenever the stored one cannot be read: the
+    /// placement strategies' own default (top right under Linux's top panels, else bottom right).
     /// </summary>
-    public static TrayWindowPlacement DefaultTrayWindowPlacement => TrayWindowPlacement.BottomRight;
+    public static TrayWindowPlacement DefaultTrayWindowPlacement =>
+        OperatingSystem.IsLinux() ? TrayWindowPlacement.TopRight : TrayWindowPlacement.BottomRight;
 
     public AppPublishMode PublishMode { get; set; } = AppPublishMode.RandomUrl;
 
