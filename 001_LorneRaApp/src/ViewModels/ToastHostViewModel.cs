@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
 using LorneRa.App.Models.Notifications;
 
 namespace LorneRa.App.ViewModels;
