@@ -32,11 +32,11 @@ public sealed class AppRefreshServiceTests
             var app = await WaitForAsync(() => Volatile.Read(ref latest).FirstOrDefault(candidate => candidate.Port == port));
             Assert.Equal("Lorne Test Board", app.Name);
             Assert.Equal($"http://127.0.0.1:{port}", app.ShareUrl);
-            Assert.Contains(tunnels.Snapshots, snapshot => snapshot.Any(candidate => candidate.Port == port));
+            await WaitForAsync(() => tunnels.Last?.Any(candidate => candidate.Port == port) == true ? "reconciled" : null);
 
             listener.Close();
             await WaitForAsync(() => Volatile.Read(ref latest).All(candidate => candidate.Port != port) ? "gone" : null);
-            Assert.All(tunnels.Snapshots[^1], candidate => Assert.NotEqual(port, candidate.Port));
+            await WaitForAsync(() => tunnels.Last?.All(candidate => candidate.Port != port) == true ? "reconciled" : null);
         }
         finally
         {
@@ -123,13 +123,24 @@ public sealed class AppRefreshServiceTests
 
     private sealed class RecordingTunnelLifecycle : ITunnelLifecycleService
     {
-        public List<IReadOnlyList<LocalApp>> Snapshots { get; } = [];
+        private readonly List<IReadOnlyList<LocalApp>> _snapshots = [];
+
+        public IReadOnlyList<LocalApp>? Last
+        {
+            get
+            {
+                lock (_snapshots)
+                {
+                    return _snapshots.LastOrDefault();
+                }
+            }
+        }
 
         public Task ReconcileAsync(IReadOnlyList<LocalApp> discoveredApps)
         {
-            lock (Snapshots)
+            lock (_snapshots)
             {
-                Snapshots.Add(discoveredApps);
+                _snapshots.Add(discoveredApps);
             }
 
             return Task.CompletedTask;

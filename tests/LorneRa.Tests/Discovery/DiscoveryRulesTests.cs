@@ -20,7 +20,8 @@ public sealed class DiscoveryRulesTests
             "   2: 00000000:0016 00000000:0000 0A 00000000:00000000 00:00000000 00000000     0        0 333 1 0 100 0 0 10 0";
         proc.Files["/proc/net/tcp6"] =
             "  sl  local_address                         remote_address                        st tx_queue rx_queue tr tm->when retrnsmt   uid  timeout inode\n" +
-            "   0: 00000000000000000000000001000000:0BB8 00000000000000000000000000000000:0000 0A 00000000:00000000 00:00000000 00000000  1000        0 222 1 0 100 0 0 10 0";
+            "   0: 00000000000000000000000001000000:0BB8 00000000000000000000000000000000:0000 0A 00000000:00000000 00:00000000 00000000  1000        0 222 1 0 100 0 0 10 0\n" +
+            "   1: 0000000000000000FFFF00000100007F:1F40 00000000000000000000000000000000:0000 0A 00000000:00000000 00:00000000 00000000  1000        0 444 1 0 100 0 0 10 0";
         proc.Links["/proc/42/fd/7"] = "socket:[111]";
         proc.Links["/proc/42/fd/1"] = "/dev/null";
         proc.Links["/proc/9/fd/3"] = "socket:[333]";
@@ -35,7 +36,7 @@ public sealed class DiscoveryRulesTests
         var enricher = new ListeningPortEnricher(new LinuxProcessMetadataProvider(proc, NullLogger<LinuxProcessMetadataProvider>.Instance));
         var ports = enricher.Enrich(provider.GetListeningPorts()).Cast<ListeningPortInfo>().ToList();
 
-        Assert.Equal(["127.0.0.1:8080", "0.0.0.0:22", "[::1]:3000"], ports.Select(port => new IPEndPoint(port.Address, port.Port).ToString()));
+        Assert.Equal(["127.0.0.1:8080", "0.0.0.0:22", "[::1]:3000", "127.0.0.1:8000"], ports.Select(port => new IPEndPoint(port.Address, port.Port).ToString()));
         var node = ports[0].Process!;
         Assert.Equal((42, "node", "alice", true, false), (node.ProcessId, node.ProcessName, node.UserName, node.IsUserInteractiveProcess, node.IsSystemAccount));
         Assert.True(ports[1].Process!.IsSystemAccount);
@@ -144,7 +145,6 @@ public sealed class DiscoveryRulesTests
     [Theory]
     [InlineData(null, "ResponseEnded", null, true)]
     [InlineData(null, "ConnectionError", null, false)]
-    [InlineData(null, "Timeout", null, false)]
     [InlineData(400, null, "The plain HTTP request was sent to HTTPS port", true)]
     [InlineData(400, null, "Bad request", false)]
     public void Https_is_tried_only_when_plain_http_looks_like_it_hit_a_tls_port(

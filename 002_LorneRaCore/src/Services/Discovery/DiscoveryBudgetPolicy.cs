@@ -8,17 +8,7 @@ namespace LorneRa.Core.Services.Discovery;
 /// </summary>
 public sealed class DiscoveryBudgetPolicy : IDiscoveryBudgetPolicy
 {
-    private readonly DiscoveryBudgetOptions _options;
-
-    public DiscoveryBudgetPolicy()
-        : this(new DiscoveryBudgetOptions())
-    {
-    }
-
-    public DiscoveryBudgetPolicy(DiscoveryBudgetOptions options)
-    {
-        _options = options;
-    }
+    private readonly DiscoveryBudgetOptions _options = new();
 
     public TimeSpan HttpProbeTimeout => _options.HttpProbeTimeout;
 

@@ -172,6 +172,8 @@ public sealed class AppRefreshService : IAppRefreshService, IDisposable
         catch (Exception ex)
         {
             _logger.LogWarning(ex, "Tunnel reconcile after app refresh failed");
+            // The next pass reconciles again.
+            _lastApps = null;
         }
     }
 

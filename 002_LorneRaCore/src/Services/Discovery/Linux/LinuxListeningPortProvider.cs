@@ -102,7 +102,9 @@ public sealed class LinuxListeningPortProvider : IListeningPortProvider
             BitConverter.GetBytes(value).CopyTo(bytes, word * 4);
         }
 
-        listener = (new IPAddress(bytes), port, fields[9]);
+        // A dual-mode socket bound to 127.0.0.1 shows as ::ffff:127.0.0.1; it answers on the IPv4 address.
+        var address = new IPAddress(bytes);
+        listener = (address.IsIPv4MappedToIPv6 ? address.MapToIPv4() : address, port, fields[9]);
         return true;
     }
 

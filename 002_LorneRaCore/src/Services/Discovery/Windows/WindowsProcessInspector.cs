@@ -65,7 +65,8 @@ internal sealed class WindowsProcessInspector : IWindowsProcessInspector
                 CloseHandle(token);
             }
         }
-        catch (Exception ex) when (ex is UnauthorizedAccessException or System.Security.SecurityException or ArgumentException)
+        catch (Exception ex) when (ex is UnauthorizedAccessException or System.Security.SecurityException or ArgumentException
+                                       or IdentityNotMappedException)
         {
             return (null, false);
         }
