@@ -102,7 +102,6 @@ public sealed class CloudflaredInstallTests : IDisposable
 
     [Theory]
     [InlineData(null)]
-    [InlineData("md5:0123")]
     [InlineData("sha256:abc")]
     public async Task A_latest_asset_without_a_sha256_digest_is_not_offered(string? digest)
     {

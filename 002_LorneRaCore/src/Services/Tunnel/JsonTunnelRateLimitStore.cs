@@ -58,16 +58,24 @@ public sealed class JsonTunnelRateLimitStore : ITunnelRateLimitStore
     {
         ArgumentNullException.ThrowIfNull(state);
         var path = GetPath();
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         // Written beside the file and moved over it, so a crash never leaves half a file.
         var temporaryPath = path + ".tmp";
-        await using (var stream = File.Create(temporaryPath))
+        try
         {
-            await JsonSerializer.SerializeAsync(stream, state, SerializerOptions, cancellationToken)
-                .ConfigureAwait(false);
-        }
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            await using (var stream = File.Create(temporaryPath))
+            {
+                await JsonSerializer.SerializeAsync(stream, state, SerializerOptions, cancellationToken)
+                    .ConfigureAwait(false);
+            }
 
-        File.Move(temporaryPath, path, overwrite: true);
+            File.Move(temporaryPath, path, overwrite: true);
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            // A start must not hang on the file: the state then lasts only while the app runs.
+            _logger.LogWarning(exception, "Tunnel rate-limit state could not be written");
+        }
     }
 
     private string GetPath() => Path.Combine(_appDataPathProvider.GetAppDataDirectory(), FileName);
