@@ -17,10 +17,23 @@ internal sealed class FakeCloudflareApi : IDisposable
 
     public FakeCloudflareApi()
     {
-        var port = FreeLoopbackPort();
-        BaseUri = new Uri($"http://127.0.0.1:{port}/client/v4/");
-        _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        _listener.Start();
+        // A free port can be taken by another test before it is bound, so a few are tried.
+        for (var attempt = 1; ; attempt++)
+        {
+            var port = FreeLoopbackPort();
+            BaseUri = new Uri($"http://127.0.0.1:{port}/client/v4/");
+            _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            try
+            {
+                _listener.Start();
+                break;
+            }
+            catch (HttpListenerException) when (attempt < 5)
+            {
+                _listener.Prefixes.Clear();
+            }
+        }
+
         _ = Task.Run(ServeAsync);
     }
 
