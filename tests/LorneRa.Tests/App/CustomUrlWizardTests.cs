@@ -7,10 +7,7 @@ using LorneRa.Core.Interfaces.Tunnel;
 using LorneRa.Core.Models.Tunnel;
 using LorneRa.Hosting.Interfaces.CustomDomains;
 using LorneRa.Hosting.Models.CustomDomains;
-using LorneRa.Hosting.Services.CustomDomains;
-using LorneRa.Hosting.Services.CustomDomains.Cloudflare;
 using LorneRa.Tests.Hosting;
-using Microsoft.Extensions.Logging.Abstractions;
 
 namespace LorneRa.Tests.App;
 
@@ -33,15 +30,7 @@ public sealed class CustomUrlWizardTests : IDisposable
 
     public CustomUrlWizardTests()
     {
-        var client = new CloudflareApiClient(new CloudflareApiTransport(new HttpClient(), _api.BaseUri));
-        var account = new CloudflareAccountService(
-            client, _credentials, new HealthyStorage(), NullLogger<CloudflareAccountService>.Instance);
-        var sessions = new InMemoryCustomDomainSessionStore();
-        var provider = new CloudflareCustomDomainProvider(
-            account,
-            new CloudflareHostnameAvailabilityService(account, client),
-            new CloudflareCustomDomainProvisioningService(account, client, sessions, _tunnels),
-            sessions);
+        var (provider, _) = CustomDomainChain.Create(_api.BaseUri, _credentials, _tunnels);
         _wizard = new CustomUrlViewModel(provider, new NoClipboard());
         _service = new CustomUrlViewService(_wizard, provider);
     }

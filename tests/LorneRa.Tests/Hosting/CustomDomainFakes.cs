@@ -2,6 +2,9 @@ using LorneRa.Core.Interfaces.Tunnel;
 using LorneRa.Core.Models.Tunnel;
 using LorneRa.Hosting.Interfaces.CustomDomains;
 using LorneRa.Hosting.Models.CustomDomains;
+using LorneRa.Hosting.Services.CustomDomains;
+using LorneRa.Hosting.Services.CustomDomains.Cloudflare;
+using Microsoft.Extensions.Logging.Abstractions;
 
 namespace LorneRa.Tests.Hosting;
 
@@ -76,4 +79,23 @@ internal sealed class RecordingManagedTunnelService : IManagedTunnelService
 
     public Task UpdatePasswordProtectionAsync(int port, TunnelPasswordProtection passwordProtection) =>
         Task.CompletedTask;
+}
+
+/// <summary>
+/// The real custom-domain chain (client, transport, account, hostname, provisioning, provider) as
+/// the Hosting DI file joins it, over the given Cloudflare API base and fakes.
+/// </summary>
+internal static class CustomDomainChain
+{
+    public static (CloudflareCustomDomainProvider Provider, CloudflareCustomDomainProvisioningService Provisioning) Create(
+        Uri apiBase, ICustomDomainCredentialStore credentials, IManagedTunnelService tunnels)
+    {
+        var client = new CloudflareApiClient(new CloudflareApiTransport(new HttpClient(), apiBase));
+        var account = new CloudflareAccountService(
+            client, credentials, new HealthyStorage(), NullLogger<CloudflareAccountService>.Instance);
+        var sessions = new InMemoryCustomDomainSessionStore();
+        var provisioning = new CloudflareCustomDomainProvisioningService(account, client, sessions, tunnels);
+        return (new CloudflareCustomDomainProvider(
+            account, new CloudflareHostnameAvailabilityService(account, client), provisioning, sessions), provisioning);
+    }
 }

@@ -5,7 +5,6 @@ using LorneRa.Core.Interfaces.Tunnel;
 using LorneRa.Core.Models.Tunnel;
 using LorneRa.Hosting.Interfaces.CustomDomains;
 using LorneRa.Hosting.Models.CustomDomains;
-using LorneRa.Hosting.Services.CustomDomains;
 using LorneRa.Hosting.Services.CustomDomains.Cloudflare;
 using Microsoft.Extensions.Logging.Abstractions;
 
@@ -22,13 +21,7 @@ public sealed class CustomDomainFlowTests : IDisposable
 
     public CustomDomainFlowTests()
     {
-        var client = new CloudflareApiClient(new CloudflareApiTransport(new HttpClient(), _api.BaseUri));
-        var account = new CloudflareAccountService(
-            client, _credentials, new HealthyStorage(), NullLogger<CloudflareAccountService>.Instance);
-        var sessions = new InMemoryCustomDomainSessionStore();
-        _provisioning = new CloudflareCustomDomainProvisioningService(account, client, sessions, _tunnels);
-        _provider = new CloudflareCustomDomainProvider(
-            account, new CloudflareHostnameAvailabilityService(account, client), _provisioning, sessions);
+        (_provider, _provisioning) = CustomDomainChain.Create(_api.BaseUri, _credentials, _tunnels);
     }
 
     public void Dispose() => _api.Dispose();
