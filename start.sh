@@ -17,6 +17,9 @@ dotnet build "$here/001_LorneRaApp/LorneRa.App.csproj" -nologo -v q -clp:ErrorsO
 stub_env="$("$here/stubs/start-stubs.sh" "${LORNERA_STUB_PORT:-0}")"
 eval "$stub_env"
 trap 'kill "$LORNERA_STUBS_PID" 2>/dev/null || true' EXIT
+# .NET finds no ApplicationData folder (and the app would keep its state in the current folder)
+# while the config folder is missing.
+mkdir -p "${XDG_CONFIG_HOME:-$HOME/.config}"
 # The keyring lives in a folder of its own, so its password is always this one.
 export LORNERA_KEYRING_HOME="$HOME/.local/share/lornera-start"
 mkdir -p "$LORNERA_KEYRING_HOME/keyrings"

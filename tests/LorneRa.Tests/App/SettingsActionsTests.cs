@@ -3,9 +3,11 @@ using LorneRa.App.Services.Settings;
 using LorneRa.Core.Interfaces.Diagnostics;
 using LorneRa.Core.Interfaces.Tunnel;
 using LorneRa.Core.Models.Tunnel;
+using LorneRa.Core.Services.Proxy;
+using LorneRa.Core.Services.Tunnel;
 using LorneRa.Hosting.Interfaces.CustomDomains;
-using LorneRa.Hosting.Interfaces.Sharing;
 using LorneRa.Hosting.Services.CustomDomains.Cloudflare;
+using LorneRa.Hosting.Services.Sharing;
 using LorneRa.Tests.Hosting;
 using Microsoft.Extensions.Logging.Abstractions;
 
@@ -16,11 +18,23 @@ public sealed class SettingsActionsTests : IDisposable
     private readonly string _root =
         Path.Combine(Path.GetTempPath(), "lornera-settings-tests-" + Guid.NewGuid().ToString("N"));
     private readonly MemoryCredentialStore _credentials = new();
-    private readonly FakeSessions _sessions = new();
-    private readonly RecordingCleaner _cleaner = new();
+    private readonly FakeCloudflared _cloudflared;
+    private readonly TunnelProxyService _proxy = new();
+    private readonly TunnelService _tunnels;
+    private readonly ManagedTunnelService _managedTunnels;
+    private readonly PublicLinkSessionService _sessions;
+
+    public SettingsActionsTests()
+    {
+        _cloudflared = new FakeCloudflared(BinaryPath);
+        _tunnels = new TunnelService(_cloudflared, _cloudflared, () => new QuickProcess(_cloudflared), _proxy);
+        _managedTunnels = new ManagedTunnelService(_cloudflared, () => new ManagedProcess(_cloudflared), _proxy);
+        _sessions = new PublicLinkSessionService(_tunnels, [_tunnels, _managedTunnels]);
+    }
 
     public void Dispose()
     {
+        _proxy.Dispose();
         if (Directory.Exists(_root))
         {
             Directory.Delete(_root, recursive: true);
@@ -62,28 +76,41 @@ public sealed class SettingsActionsTests : IDisposable
     }
 
     [Fact]
-    public async Task Cloudflared_CannotBeDeletedWhileATunnelRuns_ButCanOnceNoneDoes()
+    public async Task Cloudflared_CanBeDeletedOnceNoLinkIsLive_AndTheNextStartDownloadsItAgain()
     {
         Directory.CreateDirectory(Path.GetDirectoryName(BinaryPath)!);
         await File.WriteAllTextAsync(BinaryPath, "binary");
-        // A stopped link whose process is kept warm still runs cloudflared.
-        _sessions.Tunnels.Add(new ActiveTunnel { Port = 5173, IsShareActive = false });
+        var quick = new TunnelRequest { Port = 5173, OriginUrl = "http://127.0.0.1:5173" };
+        var custom = new ManagedTunnelRequest
+        {
+            Port = 8080,
+            OriginUrl = "http://127.0.0.1:8080",
+            PublicUrl = "https://demo.example.test",
+            TunnelToken = "tunnel-token"
+        };
         var service = CreateService();
+        await _sessions.StartAsync(quick);
+        await _managedTunnels.StartAsync(custom);
 
+        // The quick link is stopped (its process kept for reuse); the custom URL is still live.
+        await _sessions.DeactivateAsync(quick.Port);
         Assert.True(await service.HasCloudflareExecutableAsync());
         Assert.False(await service.CanDeleteCloudflareExecutableAsync());
         await Assert.ThrowsAsync<InvalidOperationException>(() => service.DeleteCloudflareExecutableAsync());
-        Assert.True(File.Exists(BinaryPath));
-        Assert.Empty(_cleaner.Paths);
+        Assert.Equal((true, 2), (File.Exists(BinaryPath), _cloudflared.Running));
 
-        _sessions.Tunnels.Clear();
+        await _sessions.DeactivateAsync(custom.Port);
         Assert.True(await service.CanDeleteCloudflareExecutableAsync());
         await service.DeleteCloudflareExecutableAsync();
 
-        Assert.False(File.Exists(BinaryPath));
-        Assert.Equal(BinaryPath, Assert.Single(_cleaner.Paths));
-        Assert.False(await service.HasCloudflareExecutableAsync());
+        Assert.Equal((false, 0), (File.Exists(BinaryPath), _cloudflared.Running));
         Assert.False(await service.CanDeleteCloudflareExecutableAsync());
+
+        // Both links start again with fresh processes from a binary downloaded again.
+        await _sessions.StartAsync(quick);
+        await _managedTunnels.StartAsync(custom);
+        Assert.Equal((true, 1, 4, 2), (File.Exists(BinaryPath), _cloudflared.Downloads, _cloudflared.Starts, _cloudflared.Running));
+        Assert.Equal(2, (await _sessions.GetActiveTunnelsAsync()).Count(tunnel => tunnel.IsShareActive));
     }
 
     private SettingsActionsService CreateService() => new(
@@ -91,8 +118,9 @@ public sealed class SettingsActionsTests : IDisposable
         new TempAppData(Path.Combine(_root, "data")),
         new FixedLogDirectory(LogDirectory),
         new CloudflareAccountService(null!, _credentials, null!, NullLogger<CloudflareAccountService>.Instance),
-        new FixedBinary(BinaryPath),
-        _cleaner,
+        _cloudflared,
+        _tunnels,
+        _managedTunnels,
         _sessions);
 
     private sealed class FixedLogDirectory(string directory) : ISupportLogDirectoryProvider
@@ -100,43 +128,72 @@ public sealed class SettingsActionsTests : IDisposable
         public string GetLogDirectory() => directory;
     }
 
-    private sealed class FixedBinary(string path) : ITunnelBinaryManager
+    /// <summary>
+    /// cloudflared: the binary (downloaded when missing) and the processes started from it, which
+    /// the cleaner kills.
+    /// </summary>
+    private sealed class FakeCloudflared(string path) : ITunnelBinaryManager, ITunnelProcessCleaner
     {
         public string BinaryPath => path;
 
-        public Task<string> EnsureBinaryAsync(IProgress<TunnelBinarySetupProgress>? progress = null) =>
-            throw new InvalidOperationException("not expected");
-    }
+        public int Downloads { get; private set; }
 
-    private sealed class RecordingCleaner : ITunnelProcessCleaner
-    {
-        public List<string> Paths { get; } = [];
+        public List<ManagedProcess> Processes { get; } = [];
+
+        public int Starts => Processes.Count;
+
+        public int Running => Processes.Count(process => process.IsRunning);
+
+        public async Task<string> EnsureBinaryAsync(IProgress<TunnelBinarySetupProgress>? progress = null)
+        {
+            if (!File.Exists(path))
+            {
+                Downloads++;
+                await File.WriteAllTextAsync(path, "binary");
+            }
+
+            return path;
+        }
 
         public Task StopByBinaryPathAsync(string binaryPath)
         {
-            Paths.Add(binaryPath);
+            Assert.Equal(path, binaryPath);
+            Processes.ForEach(process => process.IsRunning = false);
             return Task.CompletedTask;
+        }
+    }
+
+    private class ManagedProcess(FakeCloudflared cloudflared) : IManagedTunnelProcess
+    {
+        public bool IsRunning { get; set; }
+
+        public Task StartAsync(string binaryPath, string tunnelToken, int port)
+        {
+            Assert.True(File.Exists(binaryPath));
+            cloudflared.Processes.Add(this);
+            IsRunning = true;
+            return Task.CompletedTask;
+        }
+
+        public Task StopAsync()
+        {
+            IsRunning = false;
+            return Task.CompletedTask;
+        }
+    }
+
+    private sealed class QuickProcess(FakeCloudflared cloudflared) : ManagedProcess(cloudflared), ITunnelProcess, ITunnelProcessState
+    {
+        public async Task<TunnelResult> StartAsync(string binaryPath, TunnelRequest request)
+        {
+            await StartAsync(binaryPath, string.Empty, request.Port);
+            return new TunnelResult { Port = request.Port, PublicUrl = $"https://app-{request.Port}.trycloudflare.com" };
         }
     }
 
     private sealed class NoFolders : IFolderLauncher
     {
         public Task OpenFolderAsync(string path, CancellationToken cancellationToken = default) =>
-            throw new InvalidOperationException("not expected");
-    }
-
-    private sealed class FakeSessions : IPublicLinkSessionService
-    {
-        public List<ActiveTunnel> Tunnels { get; } = [];
-
-        public Task<IReadOnlyList<ActiveTunnel>> GetActiveTunnelsAsync() =>
-            Task.FromResult<IReadOnlyList<ActiveTunnel>>(Tunnels.ToArray());
-
-        public Task<TunnelResult> StartAsync(TunnelRequest request) => throw new InvalidOperationException("not expected");
-
-        public Task DeactivateAsync(int port) => throw new InvalidOperationException("not expected");
-
-        public Task UpdatePasswordProtectionAsync(int port, TunnelPasswordProtection passwordProtection) =>
             throw new InvalidOperationException("not expected");
     }
 }

@@ -21,7 +21,8 @@ public sealed class SettingsActionsService : ISettingsActionsService
     private readonly ISupportLogDirectoryProvider _logDirectoryProvider;
     private readonly ICloudflareAccountService _cloudflareAccountService;
     private readonly ITunnelBinaryManager _tunnelBinaryManager;
-    private readonly ITunnelProcessCleaner _tunnelProcessCleaner;
+    private readonly ITunnelService _tunnelService;
+    private readonly IManagedTunnelService _managedTunnelService;
     private readonly IPublicLinkSessionService _publicLinkSessionService;
 
     public SettingsActionsService(
@@ -30,7 +31,8 @@ public sealed class SettingsActionsService : ISettingsActionsService
         ISupportLogDirectoryProvider logDirectoryProvider,
         ICloudflareAccountService cloudflareAccountService,
         ITunnelBinaryManager tunnelBinaryManager,
-        ITunnelProcessCleaner tunnelProcessCleaner,
+        ITunnelService tunnelService,
+        IManagedTunnelService managedTunnelService,
         IPublicLinkSessionService publicLinkSessionService)
     {
         _folderLauncher = folderLauncher;
@@ -38,7 +40,8 @@ public sealed class SettingsActionsService : ISettingsActionsService
         _logDirectoryProvider = logDirectoryProvider;
         _cloudflareAccountService = cloudflareAccountService;
         _tunnelBinaryManager = tunnelBinaryManager;
-        _tunnelProcessCleaner = tunnelProcessCleaner;
+        _tunnelService = tunnelService;
+        _managedTunnelService = managedTunnelService;
         _publicLinkSessionService = publicLinkSessionService;
     }
 
@@ -84,7 +87,8 @@ public sealed class SettingsActionsService : ISettingsActionsService
     }
 
     /// <summary>
-    /// True only when the executable exists and no public link (quick or custom URL) is active.
+    /// True only when the executable exists and no public link (quick or custom URL) is live; a
+    /// stopped link whose process is kept for reuse does not count.
     /// </summary>
     public async Task<bool> CanDeleteCloudflareExecutableAsync(CancellationToken cancellationToken = default)
     {
@@ -94,17 +98,18 @@ public sealed class SettingsActionsService : ISettingsActionsService
         }
 
         var activeTunnels = await _publicLinkSessionService.GetActiveTunnelsAsync().ConfigureAwait(false);
-        return activeTunnels.Count == 0;
+        return !activeTunnels.Any(tunnel => tunnel.IsShareActive);
     }
 
     /// <summary>
-    /// Stops any cloudflared process left from this binary (for example by an earlier run), then
-    /// deletes it. Refused while a link is active.
+    /// Stops the tunnels kept for reuse and any cloudflared process left from this binary (for
+    /// example by an earlier run), then deletes it; the next start downloads it again. Refused while
+    /// a link is live.
     /// </summary>
     public async Task DeleteCloudflareExecutableAsync(CancellationToken cancellationToken = default)
     {
         var activeTunnels = await _publicLinkSessionService.GetActiveTunnelsAsync().ConfigureAwait(false);
-        if (activeTunnels.Count > 0)
+        if (activeTunnels.Any(tunnel => tunnel.IsShareActive))
         {
             throw new InvalidOperationException("cloudflared cannot be deleted while a public link is active.");
         }
@@ -116,7 +121,9 @@ public sealed class SettingsActionsService : ISettingsActionsService
         }
 
         cancellationToken.ThrowIfCancellationRequested();
-        await _tunnelProcessCleaner.StopByBinaryPathAsync(binaryPath).ConfigureAwait(false);
+        await _managedTunnelService.StopAllAsync().ConfigureAwait(false);
+        // Also stops leftover processes started from the binary.
+        await _tunnelService.StopAllAsync().ConfigureAwait(false);
         File.Delete(binaryPath);
     }
 }
