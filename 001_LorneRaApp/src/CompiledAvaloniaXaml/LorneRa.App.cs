@@ -54,7 +54,7 @@ namespace CompiledAvaloniaXaml {
                     new Setter(Layoutable.MinWidthProperty, 72d),
                     new Setter(Layoutable.MinHeightProperty, 36d),
                     new Setter(TemplatedControl.PaddingProperty, new Thickness(14, 8, 14, 8)),
-                    new Setter(Visual.RenderTransformOriginProperty, new RelativePoint(0.5, 0.5, RelativeUnit.Absolute)),
+                    new Setter(Visual.RenderTransformOriginProperty, new RelativePoint(0.5, 0.5, RelativeUnit.Relative)),
                     new Setter(Visual.RenderTransformProperty, TransformOperations.Parse("scale(1)")),
                     new Setter(InputElement.CursorProperty, new Cursor(StandardCursorType.Hand)),
                     new Setter(ContentControl.HorizontalContentAlignmentProperty, HorizontalAlignment.Center),

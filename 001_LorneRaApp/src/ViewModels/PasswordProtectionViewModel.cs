@@ -290,10 +290,11 @@ public partial class PasswordProtectionViewModel : ViewModelBase
 
     /// <summary>
     /// The existing password counts as kept when the field is blank or matches it exactly by
-    /// ordinal comparison. This applies only if protection was already on when the dialog opened.
+    /// ordinal comparison. This applies only while the password the dialog opened with is still
+    /// held; leaving protected mode drops it.
     /// </summary>
     private bool IsKeepingExistingPassword =>
-        _currentProtection.IsEnabled &&
+        HasExistingPassword &&
         (string.IsNullOrWhiteSpace(Password) ||
          string.Equals(Password, _currentPassword, StringComparison.Ordinal));
 

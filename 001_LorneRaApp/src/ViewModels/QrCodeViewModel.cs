@@ -41,7 +41,15 @@ public partial class QrCodeViewModel : ViewModelBase
     public IImage? QrImage
     {
         get => _qrImage;
-        private set => SetProperty(ref _qrImage, value);
+        private set
+        {
+            // The replaced bitmap is released at once rather than left to finalization.
+            var previous = _qrImage;
+            if (SetProperty(ref _qrImage, value))
+            {
+                (previous as IDisposable)?.Dispose();
+            }
+        }
     }
 
     /// <summary>

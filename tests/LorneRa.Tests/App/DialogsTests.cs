@@ -63,6 +63,15 @@ public sealed class DialogsTests
         var open = await pending;
         Assert.Same(TunnelPasswordProtection.Disabled, open.Protection);
         Assert.Null(open.Password);
+
+        // Leaving protected mode forgets the password, so coming back needs a new one.
+        pending = dialog.ShowAsync(new PasswordProtectionRequest { Port = 3000, CurrentProtection = kept.Protection, CurrentPassword = "correct horse" });
+        viewModel.SelectOpenModeCommand.Execute(null);
+        viewModel.SelectProtectedModeCommand.Execute(null);
+        Assert.False(viewModel.DoneCommand.CanExecute(null));
+        Assert.True(viewModel.HasPasswordValidationError);
+        viewModel.CancelCommand.Execute(null);
+        Assert.Null(await pending);
     }
 
     [Fact]

@@ -113,6 +113,29 @@ public sealed class SettingsActionsTests : IDisposable
         Assert.Equal(2, (await _sessions.GetActiveTunnelsAsync()).Count(tunnel => tunnel.IsShareActive));
     }
 
+    [Fact]
+    public async Task ManagedStopAll_ForgetsTheTunnelsItStopped_WhenAnotherStopFails()
+    {
+        ManagedTunnelRequest Custom(int port) => new()
+        {
+            Port = port,
+            OriginUrl = $"http://127.0.0.1:{port}",
+            PublicUrl = $"https://app-{port}.example.test",
+            TunnelToken = "tunnel-token"
+        };
+        Directory.CreateDirectory(Path.GetDirectoryName(BinaryPath)!);
+        await _managedTunnels.StartAsync(Custom(8080));
+        await _managedTunnels.StartAsync(Custom(8081));
+        _cloudflared.Processes[1].StopFails = true;
+
+        await Assert.ThrowsAsync<IOException>(_managedTunnels.StopAllAsync);
+
+        // The stopped tunnel is not reused: the next start runs a fresh process.
+        Assert.Equal(8081, Assert.Single(await _managedTunnels.GetActiveTunnelsAsync()).Port);
+        await _managedTunnels.StartAsync(Custom(8080));
+        Assert.Equal((3, true), (_cloudflared.Starts, _cloudflared.Processes[2].IsRunning));
+    }
+
     private SettingsActionsService CreateService() => new(
         new NoFolders(),
         new TempAppData(Path.Combine(_root, "data")),
@@ -167,6 +190,8 @@ public sealed class SettingsActionsTests : IDisposable
     {
         public bool IsRunning { get; set; }
 
+        public bool StopFails { get; set; }
+
         public Task StartAsync(string binaryPath, string tunnelToken, int port)
         {
             Assert.True(File.Exists(binaryPath));
@@ -177,6 +202,11 @@ public sealed class SettingsActionsTests : IDisposable
 
         public Task StopAsync()
         {
+            if (StopFails)
+            {
+                throw new IOException("cloudflared did not stop");
+            }
+
             IsRunning = false;
             return Task.CompletedTask;
         }

@@ -45,6 +45,14 @@ public sealed class PublicLinkExpirationTests
         Assert.Equal(TimeSpan.FromMinutes(10), schedule.Delay);
         Assert.Null(service.CreateSchedule(PublicLinkExpirationPolicy.None));
         Assert.Null(new PublicLinkExpirationScheduler(service, time).Schedule(PublicLinkExpirationPolicy.None, _ => Task.CompletedTask));
+
+        // Where clocks jump from 00:00 to 01:00 on 8 March, "today" on 7 March ends at the jump.
+        var jump = TimeZoneInfo.TransitionTime.CreateFixedDateRule(new DateTime(1, 1, 1, 0, 0, 0), 3, 8);
+        var fallBack = TimeZoneInfo.TransitionTime.CreateFixedDateRule(new DateTime(1, 1, 1, 1, 0, 0), 11, 1);
+        var rule = TimeZoneInfo.AdjustmentRule.CreateAdjustmentRule(DateTime.MinValue.Date, DateTime.MaxValue.Date, TimeSpan.FromHours(1), jump, fallBack);
+        var midnightJump = TimeZoneInfo.CreateCustomTimeZone("minus4", TimeSpan.FromHours(-4), "minus4", "minus4", "minus3", [rule]);
+        var evening = new PublicLinkExpirationPolicyService(new FixedTimeProvider(new DateTimeOffset(2026, 3, 8, 3, 50, 0, TimeSpan.Zero), midnightJump));
+        Assert.Equal(new DateTimeOffset(2026, 3, 8, 4, 0, 0, TimeSpan.Zero), evening.CreateSchedule(today)!.ExpiresAtUtc);
     }
 
     private sealed class FixedTimeProvider(DateTimeOffset utcNow, TimeZoneInfo zone) : TimeProvider

@@ -181,11 +181,12 @@ public sealed class ManagedTunnelService(
         await _gate.WaitAsync().ConfigureAwait(false);
         try
         {
-            // Iterates a snapshot because each entry is stopped asynchronously; the map is cleared
-            // only after every stop, so a throwing stop leaves the remaining entries in place.
+            // Iterates a snapshot because each entry is stopped asynchronously; each entry leaves
+            // the map once stopped, so a throwing stop leaves only it and the remaining entries.
             foreach (var tunnel in _activeTunnels.ToArray())
             {
                 await StopExistingAsync(tunnel.Key, tunnel.Value).ConfigureAwait(false);
+                _activeTunnels.Remove(tunnel.Key);
             }
 
             _activeTunnels.Clear();

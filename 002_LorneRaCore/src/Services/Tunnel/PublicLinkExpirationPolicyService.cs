@@ -52,9 +52,12 @@ public sealed class PublicLinkExpirationPolicyService(TimeProvider timeProvider)
         // minutes.
         var nextLocalDay = localNow.Date.AddDays(1);
         // Unspecified kind makes ConvertTimeToUtc read the time in the given zone rather than as
-        // the machine's local time.
+        // the machine's local time. A midnight skipped by a daylight-saving change has no UTC
+        // time there; it is read with the standard offset, which places it where the clocks jump.
         var nextLocalDayUnspecified = DateTime.SpecifyKind(nextLocalDay, DateTimeKind.Unspecified);
-        var expiresAtUtc = TimeZoneInfo.ConvertTimeToUtc(nextLocalDayUnspecified, timeZone);
+        var expiresAtUtc = timeZone.IsInvalidTime(nextLocalDayUnspecified)
+            ? new DateTimeOffset(nextLocalDayUnspecified, timeZone.GetUtcOffset(nextLocalDayUnspecified)).UtcDateTime
+            : TimeZoneInfo.ConvertTimeToUtc(nextLocalDayUnspecified, timeZone);
         return new PublicLinkExpirationSchedule(policy, nowUtc, new DateTimeOffset(expiresAtUtc));
     }
 }

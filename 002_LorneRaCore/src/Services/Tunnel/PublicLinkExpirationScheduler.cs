@@ -155,7 +155,15 @@ public sealed class PublicLinkExpirationScheduler(
             var previousState = Interlocked.Exchange(ref _state, 2);
             if (previousState is 0 or 1)
             {
-                _cancellation.Cancel();
+                try
+                {
+                    _cancellation.Cancel();
+                }
+                catch (ObjectDisposedException)
+                {
+                    // The running callback ended between the exchange above and this call and
+                    // released the source; there is nothing left to cancel.
+                }
             }
 
             // Only a lease that never started marks Expired as cancelled here; a running callback

@@ -248,11 +248,11 @@ namespace LorneRa.App.Services.Host.Browser
             try
             {
                 using var process = Process.Start(startInfo);
-                // Process.Start can return null when the shell hands the request to an already
-                // running process, which this treats as a failed launch.
+                // Process.Start returns null when the shell hands the request to an already
+                // running process; the URL was still opened, so this counts as a launch.
                 if (process == null)
                 {
-                    return false;
+                    return true;
                 }
 
                 // Linux and Windows launches return as soon as the process starts, because a

@@ -46,6 +46,7 @@ namespace LorneRa.Hosting.Services.CustomDomains.Cloudflare
             var token = await RequireTokenAsync(cancellationToken).ConfigureAwait(false);
             CloudflareCreatedTunnel? tunnel = null;
             CloudflareCreatedDnsRecord? dnsRecord = null;
+            var tunnelStarted = false;
 
             try
             {
@@ -76,9 +77,10 @@ namespace LorneRa.Hosting.Services.CustomDomains.Cloudflare
                 var assignment = CreateAssignment(selection, tunnel, dnsRecord);
 
                 var result = await StartManagedTunnelAsync(selection.Request, assignment, tunnelToken).ConfigureAwait(false);
+                tunnelStarted = true;
                 // The session is saved only after the tunnel starts. A save failure still lands in
-                // the catch block and deletes the record and tunnel, even though the local tunnel
-                // is already running.
+                // the catch block, which deactivates the local tunnel and deletes the record and
+                // tunnel.
                 await _sessionStore.SaveAsync(selection.Request, assignment, cancellationToken).ConfigureAwait(false);
                 return result;
             }
@@ -87,6 +89,11 @@ namespace LorneRa.Hosting.Services.CustomDomains.Cloudflare
                 // Rollback uses CancellationToken.None so a cancelled request still removes the
                 // remote resources. Each step is best-effort so one failed delete does not skip
                 // the other.
+                if (tunnelStarted)
+                {
+                    await TryCleanupAsync(() => _managedTunnelService.DeactivateAsync(selection.Request.Port)).ConfigureAwait(false);
+                }
+
                 if (dnsRecord != null)
                 {
                     await TryCleanupAsync(() => _apiClient.DeleteDnsRecordAsync(token, selection.Zone.Id, dnsRecord.Id, CancellationToken.None)).ConfigureAwait(false);
