@@ -13,7 +13,7 @@ if [ ${#need[@]} -gt 0 ]; then
   sudo=""; [ "$(id -u)" = 0 ] || sudo="sudo"
   $sudo apt-get update -qq && DEBIAN_FRONTEND=noninteractive $sudo apt-get install -y -qq "${need[@]}" dbus-x11 >/dev/null
 fi
-dotnet build "$here/001_LorneRaApp/LorneRa.App.csproj" -nologo -v q -clp:ErrorsOnly
+dotnet build "$here/src/LorneRa.App/LorneRa.App.csproj" -nologo -v q -clp:ErrorsOnly
 stub_env="$("$here/stubs/start-stubs.sh" "${LORNERA_STUB_PORT:-0}")"
 eval "$stub_env"
 trap 'kill "$LORNERA_STUBS_PID" 2>/dev/null || true' EXIT
@@ -25,5 +25,5 @@ export LORNERA_KEYRING_HOME="$HOME/.local/share/lornera-start"
 mkdir -p "$LORNERA_KEYRING_HOME/keyrings"
 dbus-run-session -- bash -c '
   echo -n lornera | XDG_DATA_HOME="$LORNERA_KEYRING_HOME" gnome-keyring-daemon --unlock --components=secrets --daemonize >/dev/null
-  exec xvfb-run -a -s "-screen 0 1280x800x24" dotnet "$0/001_LorneRaApp/bin/Debug/net10.0/LorneRa.App.dll" "$@"
+  exec xvfb-run -a -s "-screen 0 1280x800x24" dotnet "$0/src/LorneRa.App/bin/Debug/net10.0/LorneRa.App.dll" "$@"
 ' "$here" "$@"
