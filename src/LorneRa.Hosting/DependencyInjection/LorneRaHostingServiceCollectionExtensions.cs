@@ -94,18 +94,18 @@ public static class LorneRaHostingServiceCollectionExtensions
             OperatingSystem.IsWindows()
                 ? new WindowsListeningPortProvider(
                     provider.GetRequiredService<
-                        Microsoft.Extensions.Logging.ILogger<WindowsListeningPortProvider>>())
+                        ILogger<WindowsListeningPortProvider>>())
                 : OperatingSystem.IsLinux()
                     ? new LinuxListeningPortProvider(
                         provider.GetRequiredService<
-                            Microsoft.Extensions.Logging.ILogger<LinuxListeningPortProvider>>())
+                            ILogger<LinuxListeningPortProvider>>())
                     : new IpGlobalPropertiesListeningPortProvider());
         // Only Windows gets a real detector; every other platform uses the no-op one.
         services.AddSingleton<IServiceProcessDetector>(provider =>
             OperatingSystem.IsWindows()
                 ? new WindowsServiceProcessDetector(
                     provider.GetRequiredService<
-                        Microsoft.Extensions.Logging.ILogger<WindowsServiceProcessDetector>>())
+                        ILogger<WindowsServiceProcessDetector>>())
                 : new NoOpServiceProcessDetector());
         // On Windows, the metadata provider receives the IServiceProcessDetector singleton
         // registered above. The Linux and fallback providers do not take it.
@@ -114,11 +114,11 @@ public static class LorneRaHostingServiceCollectionExtensions
                 ? new WindowsProcessMetadataProvider(
                     provider.GetRequiredService<IServiceProcessDetector>(),
                     provider.GetRequiredService<
-                        Microsoft.Extensions.Logging.ILogger<WindowsProcessMetadataProvider>>())
+                        ILogger<WindowsProcessMetadataProvider>>())
                 : OperatingSystem.IsLinux()
                     ? new LinuxProcessMetadataProvider(
                         provider.GetRequiredService<
-                            Microsoft.Extensions.Logging.ILogger<LinuxProcessMetadataProvider>>())
+                            ILogger<LinuxProcessMetadataProvider>>())
                     : new NoOpProcessMetadataProvider());
         services.AddSingleton<IListeningPortEnricher, ListeningPortEnricher>();
         // 平台分流集中於 PortScannerFactory；此註冊只解析 IPortScanner 到它。
@@ -190,7 +190,7 @@ public static class LorneRaHostingServiceCollectionExtensions
         {
             var readinessService = provider.GetRequiredService<IPublicLinkReadinessService>();
             var logger = provider.GetRequiredService<
-                Microsoft.Extensions.Logging.ILogger<PublicLinkHealthMonitor>>();
+                ILogger<PublicLinkHealthMonitor>>();
             return () => new PublicLinkHealthMonitor(readinessService, logger);
         });
         services.AddSingleton<IProxyClientIdentityProvider, ProxyClientIdentityProvider>();
@@ -212,7 +212,7 @@ public static class LorneRaHostingServiceCollectionExtensions
             provider.GetRequiredService<IProxyLogger>(),
             provider.GetRequiredService<IProxyLocalResponseWriter>(),
             provider.GetRequiredService<IProxyAccessGate>(),
-            provider.GetRequiredService<Microsoft.Extensions.Logging.ILogger<TunnelProxyService>>(),
+            provider.GetRequiredService<ILogger<TunnelProxyService>>(),
             provider.GetRequiredService<IPublicLinkTrafficStatsService>(),
             provider.GetRequiredService<IProxyClientIdentityProvider>()));
         services.AddTransient<ITunnelProcess, CloudflareTunnelProcess>();
