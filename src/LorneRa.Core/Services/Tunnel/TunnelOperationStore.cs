@@ -64,7 +64,7 @@ internal sealed class TunnelOperationStore : ITunnelOperationStore
 			}
 			// Starting and running tunnels both count. With three running, a fourth request evicts
 			// one and returns StopExisting, and the caller retries after it completes.
-			if (GetWarmTunnelCount() >= 3)
+			if (GetWarmTunnelCount() >= MaxWarmTunnels)
 			{
 				TunnelRunningOperation? oldestInactive = FindOldestInactiveTunnel();
 				if (oldestInactive != null)

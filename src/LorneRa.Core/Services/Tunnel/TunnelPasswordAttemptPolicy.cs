@@ -9,11 +9,11 @@ namespace LorneRa.Core.Services.Tunnel;
 /// </summary>
 public sealed class TunnelPasswordAttemptPolicy : ITunnelPasswordAttemptPolicy
 {
-	public int MinimumFailedAttempts => 3;
+	public int MinimumFailedAttempts => TunnelPasswordAttemptLimits.MinimumMaxFailedAttempts;
 
-	public int MaximumFailedAttempts => 10;
+	public int MaximumFailedAttempts => TunnelPasswordAttemptLimits.MaximumMaxFailedAttempts;
 
-	public int DefaultMaxFailedAttempts => 3;
+	public int DefaultMaxFailedAttempts => TunnelPasswordAttemptLimits.DefaultMaxFailedAttempts;
 
 	public TimeSpan LockoutDuration => TunnelPasswordAttemptLimits.LockoutDuration;
 

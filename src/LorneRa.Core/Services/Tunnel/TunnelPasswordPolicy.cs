@@ -12,9 +12,9 @@ public sealed class TunnelPasswordPolicy : ITunnelPasswordPolicy
 
 	public const int DefaultMaximumLength = 32;
 
-	public int MinimumLength => 8;
+	public int MinimumLength => DefaultMinimumLength;
 
-	public int MaximumLength => 32;
+	public int MaximumLength => DefaultMaximumLength;
 
 	public string RulesDescription => $"Use {MinimumLength} to {MaximumLength} characters.";
 
