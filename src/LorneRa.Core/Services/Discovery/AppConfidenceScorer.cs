@@ -1,5 +1,6 @@
 using LorneRa.Core.Interfaces.Discovery;
 using LorneRa.Core.Models.Discovery;
+using LorneRa.Core.Services.Proxy;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 
@@ -259,6 +260,6 @@ public sealed class AppConfidenceScorer : IAppConfidenceScorer
     {
         // Matches a marker anywhere in the body snippet, ignoring case; a null snippet yields
         // false.
-        return probe.BodySnippet?.Contains("lornera-proxy-default", StringComparison.OrdinalIgnoreCase) == true;
+        return probe.BodySnippet?.Contains(ProxyLocalResponseWriter.DefaultPageMarker, StringComparison.OrdinalIgnoreCase) == true;
     }
 }
