@@ -89,9 +89,7 @@ public sealed class ApiDiscoveryService : IApiDiscoveryService
 
         var host = GetProbeHost(portInfo.Address);
 
-        IReadOnlyList<string> candidatePaths = _probePathPolicy.GetCandidatePaths(rootProbe);
-
-        foreach (var path in candidatePaths)
+        foreach (var path in _probePathPolicy.GetCandidatePaths(rootProbe))
         {
             // Cancellation is checked before each request so a cancelled scan stops between paths
             // rather than after the whole list.

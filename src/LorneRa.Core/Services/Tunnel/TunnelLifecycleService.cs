@@ -32,10 +32,8 @@ public sealed class TunnelLifecycleService : ITunnelLifecycleService
     {
         // Materializes the providers once so every run iterates the same fixed list and the count
         // logged later matches it.
-        var resolvedTunnelRuntimes = tunnelRuntimes?.ToArray()
+        _tunnelRuntimes = tunnelRuntimes?.ToArray()
             ?? throw new ArgumentNullException(nameof(tunnelRuntimes));
-
-        _tunnelRuntimes = resolvedTunnelRuntimes;
         _logger = logger ?? NullLogger<TunnelLifecycleService>.Instance;
     }
 

@@ -124,10 +124,8 @@ internal sealed class TunnelOperationStore : ITunnelOperationStore
 			List<TunnelRunningStopOperation> runningStops = new List<TunnelRunningStopOperation>();
 			List<Task> pendingStops = new List<Task>();
 			// Iterates a snapshot because entries are replaced during the loop.
-			foreach (var (entryPort, entryOperation) in _operations.ToArray())
+			foreach (var (port, operation) in _operations.ToArray())
 			{
-				int port = entryPort;
-				TunnelOperation operation = entryOperation;
 				if (operation is TunnelRunningOperation runningOperation)
 				{
 					TunnelRunningStopOperation tunnelRunningStopOperation = new TunnelRunningStopOperation(runningOperation);
@@ -142,8 +140,7 @@ internal sealed class TunnelOperationStore : ITunnelOperationStore
 					pendingStops.Add(tunnelStartOperation.StopTask);
 					continue;
 				}
-				TunnelStoppingOperation tunnelStoppingOperation = (TunnelStoppingOperation)operation;
-				pendingStops.Add(tunnelStoppingOperation.Completion);
+				pendingStops.Add(((TunnelStoppingOperation)operation).Completion);
 			}
 			return new TunnelStopAllDecision(AlreadyStopping: false, runningStops, pendingStops);
 		}
@@ -242,10 +239,8 @@ internal sealed class TunnelOperationStore : ITunnelOperationStore
 
 	private void RemoveStoppedRunningOperations()
 	{
-		foreach (var (entryPort, entryOperation) in _operations.ToArray())
+		foreach (var (port, operation) in _operations.ToArray())
 		{
-			int port = entryPort;
-			TunnelOperation operation = entryOperation;
 			if (operation is TunnelRunningOperation runningOperation && !IsProcessRunning(runningOperation.Process))
 			{
 				_operations.Remove(port);
