@@ -29,9 +29,9 @@ internal sealed class TunnelOperationStore : ITunnelOperationStore
 			// Entries whose process has exited are dropped first, so a dead tunnel neither blocks
 			// its port nor counts toward the limit.
 			RemoveStoppedRunningOperations();
-			if (_operations.TryGetValue(request.Port, out var value))
+			if (_operations.TryGetValue(request.Port, out var current))
 			{
-				if (value is TunnelStartOperation tunnelStartOperation)
+				if (current is TunnelStartOperation tunnelStartOperation)
 				{
 					// A second request for the same app shares the in-flight start task instead of
 					// launching another process.
@@ -45,7 +45,7 @@ internal sealed class TunnelOperationStore : ITunnelOperationStore
 					_operations[request.Port] = new TunnelStoppingOperation(request.Port, tunnelStartOperation, tunnelStartOperation.StopTask);
 					return new TunnelStartDecision.WaitForStop(tunnelStartOperation.StopTask);
 				}
-				if (value is TunnelRunningOperation tunnelRunningOperation)
+				if (current is TunnelRunningOperation tunnelRunningOperation)
 				{
 					if (IsSameApp(tunnelRunningOperation.Request, request))
 					{
@@ -60,7 +60,7 @@ internal sealed class TunnelOperationStore : ITunnelOperationStore
 				}
 				// The only remaining state is stopping, so the cast holds. The caller waits for
 				// that stop to finish.
-				return new TunnelStartDecision.WaitForStop(((TunnelStoppingOperation)value).Completion);
+				return new TunnelStartDecision.WaitForStop(((TunnelStoppingOperation)current).Completion);
 			}
 			// Starting and running tunnels both count. With three running, a fourth request evicts
 			// one and returns StopExisting, and the caller retries after it completes.
@@ -89,23 +89,23 @@ internal sealed class TunnelOperationStore : ITunnelOperationStore
 		lock (_gate)
 		{
 			RemoveStoppedRunningOperations();
-			if (!_operations.TryGetValue(port, out var value))
+			if (!_operations.TryGetValue(port, out var current))
 			{
 				return new TunnelStopDecision.NothingToStop();
 			}
-			if (value is TunnelRunningOperation runningOperation)
+			if (current is TunnelRunningOperation runningOperation)
 			{
 				TunnelRunningStopOperation tunnelRunningStopOperation = new TunnelRunningStopOperation(runningOperation);
 				_operations[port] = new TunnelStoppingOperation(port, tunnelRunningStopOperation, tunnelRunningStopOperation.Completion);
 				return new TunnelStopDecision.StopRunning(tunnelRunningStopOperation);
 			}
-			if (value is TunnelStartOperation tunnelStartOperation)
+			if (current is TunnelStartOperation tunnelStartOperation)
 			{
 				tunnelStartOperation.RequestStop();
 				_operations[port] = new TunnelStoppingOperation(port, tunnelStartOperation, tunnelStartOperation.StopTask);
 				return new TunnelStopDecision.WaitForStop(tunnelStartOperation.StopTask);
 			}
-			return new TunnelStopDecision.WaitForStop(((TunnelStoppingOperation)value).Completion);
+			return new TunnelStopDecision.WaitForStop(((TunnelStoppingOperation)current).Completion);
 		}
 	}
 
@@ -151,7 +151,7 @@ internal sealed class TunnelOperationStore : ITunnelOperationStore
 		lock (_gate)
 		{
 			RemoveStoppedRunningOperations();
-			if (_operations.TryGetValue(port, out var value) && value is TunnelRunningOperation tunnelRunningOperation)
+			if (_operations.TryGetValue(port, out var current) && current is TunnelRunningOperation tunnelRunningOperation)
 			{
 				tunnelRunningOperation.Deactivate(NextUseOrder());
 				return true;
@@ -166,7 +166,7 @@ internal sealed class TunnelOperationStore : ITunnelOperationStore
 		{
 			// The start only wins if this exact operation still owns the port and no stop was
 			// requested. A true return tells the caller to tear down the process it just started.
-			if (_operations.TryGetValue(operation.Port, out var value) && value == operation && !operation.StopRequested && !_isStoppingAll)
+			if (_operations.TryGetValue(operation.Port, out var current) && current == operation && !operation.StopRequested && !_isStoppingAll)
 			{
 				_operations[operation.Port] = new TunnelRunningOperation(operation.Port, operation.Request, operation.Process, result, NextUseOrder());
 				operation.CompleteStart(result);
@@ -182,7 +182,7 @@ internal sealed class TunnelOperationStore : ITunnelOperationStore
 		{
 			// Removes the entry only if it still belongs to this operation. A newer operation on
 			// the same port is left alone.
-			if (_operations.TryGetValue(operation.Port, out var value) && (value == operation || (value is TunnelStoppingOperation tunnelStoppingOperation && tunnelStoppingOperation.Source == operation)))
+			if (_operations.TryGetValue(operation.Port, out var current) && (current == operation || (current is TunnelStoppingOperation tunnelStoppingOperation && tunnelStoppingOperation.Source == operation)))
 			{
 				_operations.Remove(operation.Port);
 			}
@@ -202,7 +202,7 @@ internal sealed class TunnelOperationStore : ITunnelOperationStore
 	{
 		lock (_gate)
 		{
-			if (_operations.TryGetValue(operation.Port, out var value) && value is TunnelStoppingOperation tunnelStoppingOperation && tunnelStoppingOperation.Source == operation)
+			if (_operations.TryGetValue(operation.Port, out var current) && current is TunnelStoppingOperation tunnelStoppingOperation && tunnelStoppingOperation.Source == operation)
 			{
 				_operations.Remove(operation.Port);
 			}

@@ -110,8 +110,8 @@ public sealed class ManagedTunnelTokenFileService : IManagedTunnelTokenFileServi
 
         // Example: at 12:10 UTC the cutoff is 12:05 UTC, so a file last written at 12:05 is
         // deleted.
-        var utcNow = _timeProvider.GetUtcNow().Subtract(StaleFileAge);
-        var cutoff = utcNow.UtcDateTime;
+        var staleCutoff = _timeProvider.GetUtcNow().Subtract(StaleFileAge);
+        var cutoff = staleCutoff.UtcDateTime;
         foreach (var candidate in candidates)
         {
             // Cancellation stops the sweep between files; files already deleted stay deleted.
