@@ -32,7 +32,7 @@ public sealed class HttpProxyHandler : IHttpProxyHandler, IDisposable
         IProxyResponseHeaderWriter responseHeaderWriter,
         IProxyTrafficClassifier trafficClassifier)
         : this(
-            new HttpClient(CreateHandler()) { Timeout = System.Threading.Timeout.InfiniteTimeSpan },
+            new HttpClient(CreateHandler()) { Timeout = Timeout.InfiniteTimeSpan },
             timeoutPolicy,
             logger,
             requestEnricher,

@@ -289,7 +289,7 @@ public sealed class PublicLinkTrafficStatsService : IPublicLinkTrafficStatsServi
         {
             // Exchange makes a second Dispose, from any thread, a no-op, so one lease removes at
             // most one open connection.
-            if (System.Threading.Interlocked.Exchange(ref _disposed, 1) == 0)
+            if (Interlocked.Exchange(ref _disposed, 1) == 0)
             {
                 _owner.CloseOpenConnection(_state, _visitorKey);
             }
