@@ -547,8 +547,8 @@ namespace LorneRa.Core.Services.Tunnel
         {
             return exception is CloudflareRateLimitException
                 ? TunnelStartFailureReason.CloudflareRateLimited
-                : exception is TunnelStartException typedException
-                    ? typedException.Reason
+                : exception is TunnelStartException startException
+                    ? startException.Reason
                     : TunnelStartFailureReason.Unknown;
         }
 
