@@ -11,7 +11,7 @@ namespace CompiledAvaloniaXaml
     /// Control template body for Button.PublishModeOption: one content presenter that paints the
     /// button's own background, border and content.
     /// </summary>
-    internal static class XamlClosure_3
+    internal static class PublishModeOptionTemplate
     {
         /// <summary>
         /// The presenter must be named PART_ContentPresenter so the button registers it. Its values
@@ -19,7 +19,7 @@ namespace CompiledAvaloniaXaml
         /// pressed rules for that part cannot repaint it; only the PublishModeOption styles decide
         /// the look.
         /// </summary>
-        public static Control Build_1(IServiceProvider serviceProvider)
+        public static Control Build(IServiceProvider serviceProvider)
         {
             var presenter = new ContentPresenter
             {
