@@ -529,7 +529,7 @@ namespace CompiledAvaloniaXaml {
                     new Setter(TemplatedControl.BorderBrushProperty, transparent),
                     new Setter(TemplatedControl.BorderThicknessProperty, new Thickness(1)),
                     new Setter(TemplatedControl.CornerRadiusProperty, new CornerRadius(6)),
-                    new Setter(TemplatedControl.TemplateProperty, new FuncControlTemplate<Button>((_, _) => (Control)PublishModeOptionTemplate.Build(serviceProvider)))
+                    new Setter(TemplatedControl.TemplateProperty, new FuncControlTemplate<Button>((_, _) => PublishModeOptionTemplate.Build(serviceProvider)))
                 }
             });
 
