@@ -35,7 +35,7 @@ public partial class App : Application
         var serviceProvider = new StyleServiceProvider(this);
         AvaloniaResources.PopulateTheme(serviceProvider, Styles);
         AvaloniaResources.PopulateButtonStyles(serviceProvider, Styles);
-        fd.PopulateCustomUrlStyles(serviceProvider, Styles);
+        AvaloniaResources.PopulateCustomUrlStyles(serviceProvider, Styles);
     }
 
     public override void OnFrameworkInitializationCompleted()

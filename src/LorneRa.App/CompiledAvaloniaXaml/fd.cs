@@ -16,7 +16,7 @@ using Path = Avalonia.Controls.Shapes.Path;
 
 namespace CompiledAvaloniaXaml
 {
-    public partial class fd
+    public partial class AvaloniaResources
     {
         /// <summary>Compiled avalonia XAML populator.</summary>
         public static void PopulateCustomUrlStyles(IServiceProvider serviceProvider, Styles rootInstance)
