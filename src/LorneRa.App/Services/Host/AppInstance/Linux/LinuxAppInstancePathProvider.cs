@@ -59,8 +59,7 @@ internal sealed class LinuxAppInstancePathProvider : ILinuxAppInstancePathProvid
         var hash = SHA256.HashData(bytes);
         // First 8 hash bytes as 16 lowercase hex characters, short enough for socket path limits
         // and stable across runs.
-        var value = Convert.ToHexString(hash[..8]).ToLowerInvariant();
-        return value;
+        return Convert.ToHexString(hash[..8]).ToLowerInvariant();
     }
 
     private static string SanitizePathSegment(string value)
