@@ -32,12 +32,12 @@ internal sealed class LinuxAppInstancePathProvider : ILinuxAppInstancePathProvid
         // Files live in a "lornera" subfolder of XDG_RUNTIME_DIR, or otherwise of a per-user
         // temp folder.
         var baseDirectory = Path.Combine(GetBaseDirectory(), "lornera");
-        var suffix = $"lornera-{CreateStableSuffix(instanceName)}";
+        var fileStem = $"lornera-{CreateStableSuffix(instanceName)}";
 
         return new LinuxAppInstancePaths(
             baseDirectory,
-            Path.Combine(baseDirectory, $"{suffix}.lock"),
-            Path.Combine(baseDirectory, $"{suffix}.sock"));
+            Path.Combine(baseDirectory, $"{fileStem}.lock"),
+            Path.Combine(baseDirectory, $"{fileStem}.sock"));
     }
 
     private string GetBaseDirectory()
