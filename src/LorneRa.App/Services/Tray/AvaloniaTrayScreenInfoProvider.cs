@@ -16,19 +16,19 @@ internal sealed class AvaloniaTrayScreenInfoProvider : ITrayScreenInfoProvider
 
     public bool TryGetScreenInfo(Window window, out TrayScreenInfo screenInfo)
     {
-        Screen appScreen = window.Screens.Primary;
+        Screen primaryScreen = window.Screens.Primary;
         // Primary can be null when the toolkit knows no screens, and then the next provider is
         // tried.
-        if (appScreen == null)
+        if (primaryScreen == null)
         {
             screenInfo = null;
             return false;
         }
 
         screenInfo = new TrayScreenInfo(
-            appScreen.WorkingArea,
-            appScreen.Bounds,
-            appScreen.Scaling,
+            primaryScreen.WorkingArea,
+            primaryScreen.Bounds,
+            primaryScreen.Scaling,
             "avalonia-primary");
         return true;
     }
