@@ -68,14 +68,14 @@ internal sealed class AvaloniaTrayWindowHandle : ITrayWindowHandle
 
     public bool IsVisible => _window.IsVisible;
 
-    public Avalonia.PixelPoint Position => _window.Position;
+    public PixelPoint Position => _window.Position;
 
-    public Avalonia.PixelPoint? ApplyPosition(TrayWindowPlacement placement, double edgeOffsetDip)
+    public PixelPoint? ApplyPosition(TrayWindowPlacement placement, double edgeOffsetDip)
     {
         return _positionService.Position(_window, placement, edgeOffsetDip);
     }
 
-    public bool TryApplyNativePosition(Avalonia.PixelPoint position)
+    public bool TryApplyNativePosition(PixelPoint position)
     {
         // A window without a platform handle passes IntPtr.Zero. The positioner decides what a
         // zero handle returns.
@@ -86,7 +86,7 @@ internal sealed class AvaloniaTrayWindowHandle : ITrayWindowHandle
     public TrayWindowDiagnosticsSnapshot CaptureDiagnosticsSnapshot(
         TrayWindowPlacement placement,
         double edgeOffsetDip,
-        Avalonia.PixelPoint? requestedPosition)
+        PixelPoint? requestedPosition)
     {
         // When screen info is unavailable, all screen fields stay null and are logged as "n/a".
         var screenInfoAvailable = _screenInfoProvider.TryGetScreenInfo(_window, out var screenInfo);
@@ -362,7 +362,7 @@ internal sealed class LinuxTrayWindowPlacementStrategy : ITrayWindowPlacementStr
         ScheduleStrictRemap(window, placement, edgeOffsetDip);
     }
 
-    private static Avalonia.PixelPoint ApplyStrictPosition(
+    private static PixelPoint ApplyStrictPosition(
         ITrayWindowHandle window,
         TrayWindowPlacement placement,
         double edgeOffsetDip)
@@ -435,7 +435,7 @@ internal sealed class LinuxTrayWindowPlacementStrategy : ITrayWindowPlacementStr
         ITrayWindowHandle window,
         TrayWindowPlacement placement,
         double edgeOffsetDip,
-        Avalonia.PixelPoint? requestedPosition = null,
+        PixelPoint? requestedPosition = null,
         bool? nativeMoveSucceeded = null)
     {
         // Returning early avoids capturing a window snapshot when diagnostics are off.
