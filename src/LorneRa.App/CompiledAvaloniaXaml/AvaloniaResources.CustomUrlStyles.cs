@@ -118,11 +118,11 @@ namespace CompiledAvaloniaXaml
 
             // Requirements list
             Add(x => x.OfType<Border>().Class("CustomUrlRequirements"),
-                Set(Border.BorderBrushProperty, Brush(4281684074U)),
+                Set(Border.BorderBrushProperty, Brush(0xFF35506Au)),
                 Set(Border.BorderThicknessProperty, new Thickness(1d)),
                 Set(Border.CornerRadiusProperty, new CornerRadius(8d)),
                 Set(Decorator.PaddingProperty, new Thickness(12d, 11d, 12d, 11d)),
-                Set(Border.BackgroundProperty, Brush(4279310368U)));
+                Set(Border.BackgroundProperty, Brush(0xFF111820u)));
             Add(x => x.OfType<TextBlock>().Class("CustomUrlRequirementsTitle"),
                 Set(TextBlock.FontSizeProperty, 12d),
                 Set(TextBlock.FontWeightProperty, FontWeight.SemiBold),
@@ -134,8 +134,8 @@ namespace CompiledAvaloniaXaml
                 Set(Layoutable.WidthProperty, 20d),
                 Set(Layoutable.HeightProperty, 20d),
                 Set(Border.CornerRadiusProperty, new CornerRadius(10d)),
-                Set(Border.BackgroundProperty, Brush(4280232502U)),
-                Set(Border.BorderBrushProperty, Brush(1432663551U)),
+                Set(Border.BackgroundProperty, Brush(0xFF1F2A36u)),
+                Set(Border.BorderBrushProperty, Brush(0x5564B5FFu)),
                 Set(Border.BorderThicknessProperty, new Thickness(1d)),
                 Set(Layoutable.VerticalAlignmentProperty, VerticalAlignment.Center));
             Add(x => x.OfType<TextBlock>().Class("CustomUrlRequirementMarkText"),
@@ -186,13 +186,13 @@ namespace CompiledAvaloniaXaml
                 Set(Border.CornerRadiusProperty, new CornerRadius(8d)),
                 Set(Decorator.PaddingProperty, new Thickness(12d, 11d, 12d, 11d)),
                 Set(Layoutable.MinHeightProperty, 54d),
-                Set(Border.BackgroundProperty, Brush(4279046422U)),
+                Set(Border.BackgroundProperty, Brush(0xFF0D1116u)),
                 Set(Border.BorderBrushProperty, Resource("BorderColor")));
             // The Selected classes here must be set on each picker element separately, because
             // each selector matches its own class.
             Add(x => x.OfType<Border>().Class("CustomUrlZoneOption").Class("Selected"),
                 Set(Border.BorderBrushProperty, Resource("PrimaryColor")),
-                Set(Border.BackgroundProperty, Brush(4279179040U)));
+                Set(Border.BackgroundProperty, Brush(0xFF0F1720u)));
             // A corner radius of 14 on a 28 px box makes the number badge a circle.
             Add(x => x.OfType<Border>().Class("CustomUrlZoneNumber"),
                 Set(Layoutable.WidthProperty, 28d),
@@ -203,7 +203,7 @@ namespace CompiledAvaloniaXaml
                 Set(Border.BorderThicknessProperty, new Thickness(1d)),
                 Set(Layoutable.VerticalAlignmentProperty, VerticalAlignment.Center));
             Add(x => x.OfType<Border>().Class("CustomUrlZoneNumber").Class("Selected"),
-                Set(Border.BackgroundProperty, Brush(4280232502U)),
+                Set(Border.BackgroundProperty, Brush(0xFF1F2A36u)),
                 Set(Border.BorderBrushProperty, Resource("PrimaryColor")));
             Add(x => x.OfType<TextBlock>().Class("CustomUrlZoneNumberText"),
                 Set(TextBlock.FontSizeProperty, 12d),
@@ -227,13 +227,13 @@ namespace CompiledAvaloniaXaml
                 Set(Layoutable.MinHeightProperty, 34d),
                 Set(Layoutable.HeightProperty, 34d),
                 Set(TemplatedControl.PaddingProperty, new Thickness(0d)),
-                Set(TemplatedControl.BackgroundProperty, Brush(16777215U)),
-                Set(TemplatedControl.BorderBrushProperty, Brush(16777215U)),
+                Set(TemplatedControl.BackgroundProperty, Brush(0x00FFFFFFu)),
+                Set(TemplatedControl.BorderBrushProperty, Brush(0x00FFFFFFu)),
                 Set(TemplatedControl.BorderThicknessProperty, new Thickness(0d)),
                 Set(TemplatedControl.CornerRadiusProperty, new CornerRadius(6d)));
             Add(x => x.OfType<Button>().Class("CustomUrlInlinePasteButton").Class(":pointerover"),
                 Set(TemplatedControl.BackgroundProperty, Resource("SurfacePressedColor")),
-                Set(TemplatedControl.BorderBrushProperty, Brush(16777215U)));
+                Set(TemplatedControl.BorderBrushProperty, Brush(0x00FFFFFFu)));
             // Pressed comes after pointerover, so while pressed its background replaces the hover
             // background.
             Add(x => x.OfType<Button>().Class("CustomUrlInlinePasteButton").Class(":pressed"),
@@ -243,7 +243,7 @@ namespace CompiledAvaloniaXaml
                 Set(Shape.StrokeThicknessProperty, 1.9d),
                 Set(Shape.StrokeLineCapProperty, PenLineCap.Round),
                 Set(Shape.StrokeJoinProperty, PenLineJoin.Round),
-                Set(Shape.FillProperty, Brush(16777215U)));
+                Set(Shape.FillProperty, Brush(0x00FFFFFFu)));
             // While the parent button is hovered, this overrides the icon stroke set by the
             // standalone path style above.
             Add(x => x.OfType<Button>().Class("CustomUrlInlinePasteButton").Class(":pointerover").Descendant().OfType<Path>().Class("CustomUrlPasteIconPath"),
@@ -256,8 +256,8 @@ namespace CompiledAvaloniaXaml
                 Set(Layoutable.MinHeightProperty, 32d),
                 Set(Layoutable.HeightProperty, 32d),
                 Set(TemplatedControl.PaddingProperty, new Thickness(0d)),
-                Set(TemplatedControl.BackgroundProperty, Brush(16777215U)),
-                Set(TemplatedControl.BorderBrushProperty, Brush(16777215U)),
+                Set(TemplatedControl.BackgroundProperty, Brush(0x00FFFFFFu)),
+                Set(TemplatedControl.BorderBrushProperty, Brush(0x00FFFFFFu)),
                 Set(TemplatedControl.BorderThicknessProperty, new Thickness(0d)),
                 Set(TemplatedControl.CornerRadiusProperty, new CornerRadius(6d)),
                 Set(InputElement.CursorProperty, new Cursor(StandardCursorType.Hand)));
@@ -272,8 +272,8 @@ namespace CompiledAvaloniaXaml
                 Set(Layoutable.WidthProperty, 284d),
                 Set(Decorator.PaddingProperty, new Thickness(20d, 18d, 20d, 18d)),
                 Set(Border.CornerRadiusProperty, new CornerRadius(8d)),
-                Set(Border.BackgroundProperty, Brush(4279376676U)),
-                Set(Border.BorderBrushProperty, Brush(4281616219U)),
+                Set(Border.BackgroundProperty, Brush(0xFF121B24u)),
+                Set(Border.BorderBrushProperty, Brush(0xFF34475Bu)),
                 Set(Border.BorderThicknessProperty, new Thickness(1d)),
                 Set(Layoutable.HorizontalAlignmentProperty, HorizontalAlignment.Center));
             // PeekCovered only adds a top margin of 39 px. The stage keeps its 284 px width, which
@@ -286,7 +286,7 @@ namespace CompiledAvaloniaXaml
                 Set(Layoutable.WidthProperty, 42d),
                 Set(Layoutable.HeightProperty, 42d),
                 Set(Border.CornerRadiusProperty, new CornerRadius(21d)),
-                Set(Border.BackgroundProperty, Brush(4279772466U)),
+                Set(Border.BackgroundProperty, Brush(0xFF182532u)),
                 Set(Border.BorderBrushProperty, Resource("PrimaryColor")),
                 Set(Border.BorderThicknessProperty, new Thickness(1d)),
                 Set(Visual.OpacityProperty, 0.65d));
@@ -298,8 +298,8 @@ namespace CompiledAvaloniaXaml
             activeNode.Animations.Add(OpacityPulse(TimeSpan.FromMilliseconds(900), 0.65d, 0.5d, 1d));
             // Done sets opacity to 1 with no animation, so a finished node stays steady.
             Add(x => x.OfType<Border>().Class("CustomUrlPublishNode").Class("Done"),
-                Set(Border.BackgroundProperty, Brush(4279513638U)),
-                Set(Border.BorderBrushProperty, Brush(4284802727U)),
+                Set(Border.BackgroundProperty, Brush(0xFF143226u)),
+                Set(Border.BorderBrushProperty, Brush(0xFF64E6A7u)),
                 Set(Visual.OpacityProperty, 1d));
             Add(x => x.OfType<Ellipse>().Class("CustomUrlPublishNodeCore"),
                 Set(Layoutable.WidthProperty, 12d),
@@ -308,16 +308,16 @@ namespace CompiledAvaloniaXaml
                 Set(Layoutable.HorizontalAlignmentProperty, HorizontalAlignment.Center),
                 Set(Layoutable.VerticalAlignmentProperty, VerticalAlignment.Center));
             // A Done node's core takes the same green-family brush as its border, line and label;
-            // all Done styles share 4284802727U.
+            // all Done styles share 0xFF64E6A7u.
             Add(x => x.OfType<Border>().Class("CustomUrlPublishNode").Class("Done").Descendant().OfType<Ellipse>().Class("CustomUrlPublishNodeCore"),
-                Set(Shape.FillProperty, Brush(4284802727U)));
+                Set(Shape.FillProperty, Brush(0xFF64E6A7u)));
             Add(x => x.OfType<Border>().Class("CustomUrlPublishLine"),
                 Set(Layoutable.HeightProperty, 2d),
                 Set(Border.BackgroundProperty, Resource("PrimaryColor")),
                 Set(Visual.OpacityProperty, 0.25d),
                 Set(Layoutable.VerticalAlignmentProperty, VerticalAlignment.Center));
             Add(x => x.OfType<Border>().Class("CustomUrlPublishLine").Class("Done"),
-                Set(Border.BackgroundProperty, Brush(4284802727U)),
+                Set(Border.BackgroundProperty, Brush(0xFF64E6A7u)),
                 Set(Visual.OpacityProperty, 0.9d));
             Add(x => x.OfType<TextBlock>().Class("CustomUrlPublishLabel"),
                 Set(TextBlock.FontSizeProperty, 10d),
@@ -325,7 +325,7 @@ namespace CompiledAvaloniaXaml
                 Set(Layoutable.HorizontalAlignmentProperty, HorizontalAlignment.Center),
                 Set(TextBlock.TextAlignmentProperty, TextAlignment.Center));
             Add(x => x.OfType<TextBlock>().Class("CustomUrlPublishLabel").Class("Done"),
-                Set(TextBlock.ForegroundProperty, Brush(4284802727U)));
+                Set(TextBlock.ForegroundProperty, Brush(0xFF64E6A7u)));
 
             // Success display
             var successPanel = Add(x => x.OfType<StackPanel>().Class("CustomUrlSuccessPanel"),
@@ -348,7 +348,7 @@ namespace CompiledAvaloniaXaml
             Add(x => x.OfType<Ellipse>().Class("CustomUrlSuccessAura"),
                 Set(Layoutable.WidthProperty, 176d),
                 Set(Layoutable.HeightProperty, 176d),
-                Set(Shape.StrokeProperty, Brush(4284461024U)),
+                Set(Shape.StrokeProperty, Brush(0xFF5FAFE0u)),
                 Set(Shape.StrokeThicknessProperty, 1d),
                 Set(Visual.OpacityProperty, 0.28d),
                 Set(Layoutable.HorizontalAlignmentProperty, HorizontalAlignment.Center),
@@ -359,7 +359,7 @@ namespace CompiledAvaloniaXaml
             var outerAura = Add(x => x.OfType<Ellipse>().Class("CustomUrlSuccessAura").Class("Outer"),
                 Set(Layoutable.WidthProperty, 190d),
                 Set(Layoutable.HeightProperty, 190d),
-                Set(Shape.StrokeProperty, Brush(861908960U)));
+                Set(Shape.StrokeProperty, Brush(0x335FAFE0u)));
             outerAura.Animations.Add(OpacityPulse(TimeSpan.FromMilliseconds(1350), 0.12d, 0.55d, 0.32d));
             // The inner ring pulses faster (1050 ms) and peaks at 0.56 at about 578 ms. Because
             // its period differs from the outer ring's, the two drift in and out of phase.
@@ -373,14 +373,14 @@ namespace CompiledAvaloniaXaml
             Add(x => x.OfType<Ellipse>().Class("CustomUrlSuccessAura").Class("Core"),
                 Set(Layoutable.WidthProperty, 82d),
                 Set(Layoutable.HeightProperty, 82d),
-                Set(Shape.FillProperty, Brush(4279774004U)),
+                Set(Shape.FillProperty, Brush(0xFF182B34u)),
                 Set(Shape.StrokeThicknessProperty, 0d),
                 Set(Visual.OpacityProperty, 0.38d));
             Add(x => x.OfType<Border>().Class("CustomUrlSuccessBeam"),
                 Set(Layoutable.WidthProperty, 92d),
                 Set(Layoutable.HeightProperty, 2d),
                 Set(Border.CornerRadiusProperty, new CornerRadius(1d)),
-                Set(Border.BackgroundProperty, Brush(1147121632U)),
+                Set(Border.BackgroundProperty, Brush(0x445FAFE0u)),
                 Set(Layoutable.HorizontalAlignmentProperty, HorizontalAlignment.Center),
                 Set(Layoutable.VerticalAlignmentProperty, VerticalAlignment.Center));
             // The beams are offset from the centre with margins, so their positions depend on the
@@ -390,7 +390,7 @@ namespace CompiledAvaloniaXaml
                 Set(Visual.OpacityProperty, 0.58d));
             Add(x => x.OfType<Border>().Class("CustomUrlSuccessBeam").Class("Two"),
                 Set(Layoutable.WidthProperty, 124d),
-                Set(Border.BackgroundProperty, Brush(861515775U)),
+                Set(Border.BackgroundProperty, Brush(0x3359AFFFu)),
                 Set(Layoutable.MarginProperty, new Thickness(0d, 0d, 0d, 54d)),
                 Set(Visual.OpacityProperty, 0.34d));
             Add(x => x.OfType<Border>().Class("CustomUrlSuccessBeam").Class("Three"),
@@ -402,8 +402,8 @@ namespace CompiledAvaloniaXaml
                 Set(Layoutable.WidthProperty, 98d),
                 Set(Layoutable.HeightProperty, 98d),
                 Set(Border.CornerRadiusProperty, new CornerRadius(49d)),
-                Set(Border.BackgroundProperty, Brush(4279246631U)),
-                Set(Border.BorderBrushProperty, Brush(4285251560U)),
+                Set(Border.BackgroundProperty, Brush(0xFF101F27u)),
+                Set(Border.BorderBrushProperty, Brush(0xFF6BBFE8u)),
                 Set(Border.BorderThicknessProperty, new Thickness(1.5d)),
                 Set(Layoutable.HorizontalAlignmentProperty, HorizontalAlignment.Center),
                 Set(Layoutable.VerticalAlignmentProperty, VerticalAlignment.Center),
@@ -411,7 +411,7 @@ namespace CompiledAvaloniaXaml
             Add(x => x.OfType<Ellipse>().Class("CustomUrlSuccessPortalGlow"),
                 Set(Layoutable.WidthProperty, 82d),
                 Set(Layoutable.HeightProperty, 82d),
-                Set(Shape.FillProperty, Brush(408924128U)),
+                Set(Shape.FillProperty, Brush(0x185FAFE0u)),
                 Set(Layoutable.HorizontalAlignmentProperty, HorizontalAlignment.Center),
                 Set(Layoutable.VerticalAlignmentProperty, VerticalAlignment.Center));
             Add(x => x.OfType<Image>().Class("CustomUrlSuccessLogo"),
@@ -425,8 +425,8 @@ namespace CompiledAvaloniaXaml
                 Set(Layoutable.WidthProperty, 34d),
                 Set(Layoutable.HeightProperty, 34d),
                 Set(Border.CornerRadiusProperty, new CornerRadius(17d)),
-                Set(Border.BackgroundProperty, Brush(4279247903U)),
-                Set(Border.BorderBrushProperty, Brush(4287027382U)),
+                Set(Border.BackgroundProperty, Brush(0xFF10241Fu)),
+                Set(Border.BorderBrushProperty, Brush(0xFF86D8B6u)),
                 Set(Border.BorderThicknessProperty, new Thickness(1.5d)),
                 Set(Layoutable.HorizontalAlignmentProperty, HorizontalAlignment.Right),
                 Set(Layoutable.VerticalAlignmentProperty, VerticalAlignment.Bottom),
@@ -435,7 +435,7 @@ namespace CompiledAvaloniaXaml
             Add(x => x.OfType<Border>().Class("CustomUrlSuccessBadge").Descendant().OfType<PathIcon>(),
                 Set(Layoutable.WidthProperty, 18d),
                 Set(Layoutable.HeightProperty, 18d),
-                Set(TemplatedControl.ForegroundProperty, Brush(4287422653U)),
+                Set(TemplatedControl.ForegroundProperty, Brush(0xFF8CE0BDu)),
                 Set(Layoutable.HorizontalAlignmentProperty, HorizontalAlignment.Center),
                 Set(Layoutable.VerticalAlignmentProperty, VerticalAlignment.Center));
             // A maximum width of 330 caps the URL box. Long addresses are cut by the URL text
@@ -444,8 +444,8 @@ namespace CompiledAvaloniaXaml
                 Set(Layoutable.MaxWidthProperty, 330d),
                 Set(Decorator.PaddingProperty, new Thickness(10d, 9d, 10d, 9d)),
                 Set(Border.CornerRadiusProperty, new CornerRadius(8d)),
-                Set(Border.BackgroundProperty, Brush(4279245090U)),
-                Set(Border.BorderBrushProperty, Brush(4285251560U)),
+                Set(Border.BackgroundProperty, Brush(0xFF101922u)),
+                Set(Border.BorderBrushProperty, Brush(0xFF6BBFE8u)),
                 Set(Border.BorderThicknessProperty, new Thickness(1d)),
                 Set(Layoutable.HorizontalAlignmentProperty, HorizontalAlignment.Center),
                 Set(Border.BoxShadowProperty, BoxShadows.Parse("0 0 18 0 #2059AFFF")));
@@ -454,14 +454,14 @@ namespace CompiledAvaloniaXaml
             Add(x => x.OfType<Border>().Class("CustomUrlSuccessLiveTag"),
                 Set(Decorator.PaddingProperty, new Thickness(7d, 3d, 7d, 3d)),
                 Set(Border.CornerRadiusProperty, new CornerRadius(999d)),
-                Set(Border.BackgroundProperty, Brush(4279380019U)),
-                Set(Border.BorderBrushProperty, Brush(1013694440U)),
+                Set(Border.BackgroundProperty, Brush(0xFF122833u)),
+                Set(Border.BorderBrushProperty, Brush(0x3C6BBFE8u)),
                 Set(Border.BorderThicknessProperty, new Thickness(1d)),
                 Set(Layoutable.VerticalAlignmentProperty, VerticalAlignment.Center));
             Add(x => x.OfType<TextBlock>().Class("CustomUrlSuccessLiveTagText"),
                 Set(TextBlock.FontSizeProperty, 9d),
                 Set(TextBlock.FontWeightProperty, FontWeight.SemiBold),
-                Set(TextBlock.ForegroundProperty, Brush(4289322482U)),
+                Set(TextBlock.ForegroundProperty, Brush(0xFFA9DDF2u)),
                 Set(Layoutable.VerticalAlignmentProperty, VerticalAlignment.Center));
             Add(x => x.OfType<TextBlock>().Class("CustomUrlSuccessUrlText"),
                 Set(TextBlock.FontSizeProperty, 13d),
@@ -475,7 +475,7 @@ namespace CompiledAvaloniaXaml
             Add(x => x.OfType<Ellipse>().Class("CustomUrlSuccessSpark"),
                 Set(Layoutable.WidthProperty, 7d),
                 Set(Layoutable.HeightProperty, 7d),
-                Set(Shape.FillProperty, Brush(4286499048U)),
+                Set(Shape.FillProperty, Brush(0xFF7EC8E8u)),
                 Set(Visual.OpacityProperty, 0.48d));
             // All four sparks share a 900 ms loop but peak at different cues: 0.45, 0.65, 0.85 and
             // 0.35, which is 405, 585, 765 and 315 ms. This staggers their twinkle.
