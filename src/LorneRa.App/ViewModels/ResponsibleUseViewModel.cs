@@ -1,6 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using LorneRa.App.Interfaces.ResponsibleUse;
+using LorneRa.App.Models.ResponsibleUse;
 
 namespace LorneRa.App.ViewModels;
 
@@ -33,9 +34,9 @@ public partial class ResponsibleUseViewModel : ViewModelBase
         ExitCommand = new AsyncRelayCommand(ExitAsync);
     }
 
-    public string Title => "Responsible use";
-    public string BodyText => "LorneRa can make local apps, APIs and development services reachable through a public link.\n\nOnly share apps and content you own or are allowed to share. Do not use LorneRa for illegal, harmful, abusive, infringing, phishing, malware, spam or privacy-violating content.\n\nPublic links are intended for development, testing, demos and quick sharing from your own local device. They are not meant as permanent production hosting.\n\nAnyone with the link may be able to access what your local app exposes. You are responsible for your local app, its content, access protection and legal use.\n\nLorneRa uses Cloudflare tunneling technology for public links. Your use may also be subject to Cloudflare's applicable terms and policies.\n\nDo not expose private dashboards, admin panels, secrets, databases or sensitive internal systems unless you fully understand the risk and have protected them properly.";
-    public string CheckboxText => "I understand and agree to use LorneRa only for lawful, authorized development, testing and sharing.";
+    public string Title => ResponsibleUseTerms.Title;
+    public string BodyText => ResponsibleUseTerms.BodyText;
+    public string CheckboxText => ResponsibleUseTerms.CheckboxText;
     public bool HasError => !string.IsNullOrWhiteSpace(ErrorText);
 
     public IAsyncRelayCommand ContinueCommand { get; }
