@@ -84,7 +84,7 @@ public partial class PasswordProtectionViewModel : ViewModelBase
     private string _password = string.Empty;
 
     [ObservableProperty]
-    private int _selectedMaxFailedAttempts = 3;
+    private int _selectedMaxFailedAttempts = TunnelPasswordAttemptLimits.DefaultMaxFailedAttempts;
 
     [ObservableProperty]
     private PasswordSessionDurationOption _selectedSessionDuration =
