@@ -32,12 +32,12 @@ internal sealed class LinuxAppInstancePathProvider : ILinuxAppInstancePathProvid
         // Files live in a "lornera" subfolder of XDG_RUNTIME_DIR, or otherwise of a per-user
         // temp folder.
         var baseDirectory = Path.Combine(GetBaseDirectory(), "lornera");
-        var suffix = $"lornera-{CreateStableSuffix(instanceName)}";
+        var fileStem = $"lornera-{CreateStableSuffix(instanceName)}";
 
         return new LinuxAppInstancePaths(
             baseDirectory,
-            Path.Combine(baseDirectory, $"{suffix}.lock"),
-            Path.Combine(baseDirectory, $"{suffix}.sock"));
+            Path.Combine(baseDirectory, $"{fileStem}.lock"),
+            Path.Combine(baseDirectory, $"{fileStem}.sock"));
     }
 
     private string GetBaseDirectory()
@@ -59,8 +59,7 @@ internal sealed class LinuxAppInstancePathProvider : ILinuxAppInstancePathProvid
         var hash = SHA256.HashData(bytes);
         // First 8 hash bytes as 16 lowercase hex characters, short enough for socket path limits
         // and stable across runs.
-        var value = Convert.ToHexString(hash[..8]).ToLowerInvariant();
-        return value;
+        return Convert.ToHexString(hash[..8]).ToLowerInvariant();
     }
 
     private static string SanitizePathSegment(string value)
