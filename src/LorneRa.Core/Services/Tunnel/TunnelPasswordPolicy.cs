@@ -6,7 +6,7 @@ namespace LorneRa.Core.Services.Tunnel;
 public sealed class TunnelPasswordPolicy : ITunnelPasswordPolicy
 {
 	/// <summary>
-	/// These constants mirror the instance properties and must be kept equal to them.
+	/// The instance properties return these constants.
 	/// </summary>
 	public const int DefaultMinimumLength = 8;
 
